@@ -1,0 +1,473 @@
+using System;
+using System.Collections;
+using System.Linq;
+using System.Security;
+using System.Threading;
+using System.ComponentModel;
+using System.Windows.Forms;
+using System.Drawing;
+using Newtonsoft.Json;
+using Lextm.SharpSnmpLib;
+using teldefen;
+using Labrador_server;
+
+namespace Labrador_DCA {
+	public class frmFindIPRanges : Form {
+		public tabDiscoveryScan config;
+		private BackgroundWorker bw = new BackgroundWorker();
+		private ProgressBar pgBar = new ProgressBar();
+
+		public frmFindIPRanges() {
+			ComponentResourceManager resources = new ComponentResourceManager(typeof(frmFindIPRanges));
+			this.Icon = (Icon)resources.GetObject("$this.Icon");
+			this.Text = "Scan for IP Ranges";
+			this.Size = new Size(300, 120);
+			this.FormBorderStyle = FormBorderStyle.Fixed3D;
+			this.MaximizeBox = false;
+			this.MinimizeBox = false;
+			this.StartPosition = FormStartPosition.CenterParent;
+
+			pgBar.Location = new Point(50, 30);
+			pgBar.Width = 200;
+			pgBar.Style = ProgressBarStyle.Continuous;
+			pgBar.Parent = this;
+
+			bw.WorkerSupportsCancellation = true;
+			bw.WorkerReportsProgress = true;
+			bw.DoWork += new DoWorkEventHandler(ScanIP.scanIPRanges);
+			bw.ProgressChanged += new ProgressChangedEventHandler(this.bw_ProgressChanged);
+			bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.bw_RunWorkerCompleted);
+
+			if (!bw.IsBusy) { bw.RunWorkerAsync(); }
+			this.FormClosing += new FormClosingEventHandler(this.closeWorker);
+		}
+
+		private void bw_ProgressChanged(object sender, ProgressChangedEventArgs e) {
+			pgBar.Value = e.ProgressPercentage;
+		}
+
+		private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
+			ArrayList ranges = new ArrayList();
+			ranges.AddRange(config.IPRanges.Items);
+			foreach (IPRange range in ScanIP.foundRanges) {
+				bool inRange = false;
+				foreach (IPRange offRange in ranges)
+					if (offRange.intersects(range))
+						inRange = true;
+				if (!inRange) ranges.Add(range);
+			}
+			ranges.Sort();
+			config.IPRanges.Items.Clear();
+			config.IPRanges.Items.AddRange(ranges.ToArray());
+			config.Refresh();
+			if (e.Cancelled == true) {
+				this.DialogResult = DialogResult.Cancel;
+			} else if (!(e.Error == null)) {
+				Console.WriteLine("Worker Error: " + e.Error.Message);
+				Console.WriteLine(e.Error.StackTrace);
+			} else {
+				this.DialogResult = DialogResult.OK;
+			}
+			this.Close();
+		}
+
+		private void closeWorker(object sender, FormClosingEventArgs evt) {
+			if (this.bw.WorkerSupportsCancellation) {
+				this.bw.CancelAsync();
+			}
+		}
+
+		private void InitializeComponent() {
+			ComponentResourceManager resources = new ComponentResourceManager(typeof(frmFindIPRanges));
+			this.SuspendLayout();
+			this.ClientSize = new Size(292, 273);
+			this.Font = new Font("Segoe UI", 9F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+			this.Icon = (Icon)resources.GetObject("$this.Icon");
+			this.Name = "frmFindIPRanges";
+			this.ResumeLayout(false);
+		}
+	}
+
+
+	public class frmAddCommunity : Form {
+		private TextBox input;
+		private tabConfig config;
+		public frmAddCommunity(tabConfig config) {
+			ComponentResourceManager resources = new ComponentResourceManager(typeof(frmAddCommunity));
+			this.Icon = (Icon)resources.GetObject("$this.Icon");
+			this.FormBorderStyle = FormBorderStyle.Fixed3D;
+			this.config = config;
+			this.Text = "Add Community";
+			this.Size = new Size(250, 100);
+			this.StartPosition = FormStartPosition.CenterParent;
+			this.MaximizeBox = false;
+			this.MinimizeBox = false;
+
+			input = new TextBox();
+			input.Width = 200;
+			input.Location = new Point(20, 10);
+			input.Parent = this;
+
+			Button done = new Button();
+			done.Text = "Add";
+			done.Width = 60;
+			done.Click += new EventHandler(this.addCommunity);
+			done.Location = new Point(160, 40);
+			done.Parent = this;
+		}
+
+		private void addCommunity(object sender, EventArgs evt) {
+			foreach (object o in config.communities.Items)
+				if (input.Text.Equals(o)) return;
+			config.communities.Items.Add(input.Text);
+			config.communities.SelectedIndex = config.communities.Items.Count - 1;
+			this.Close();
+		}
+
+		private void InitializeComponent() {
+			ComponentResourceManager resources = new ComponentResourceManager(typeof(frmAddCommunity));
+			this.SuspendLayout();
+			this.ClientSize = new Size(292, 273);
+			this.Icon = (Icon)resources.GetObject("$this.Icon");
+			this.Name = "frmAddCommunity";
+			this.ResumeLayout(false);
+		}
+	}
+
+	public class frmSendPrinters : Form {
+		private ProgressBar pgBar;
+		private BackgroundWorker bw = new BackgroundWorker();
+
+		public frmSendPrinters() {
+			ComponentResourceManager resources = new ComponentResourceManager(typeof(frmSendPrinters));
+			this.Icon = (Icon)resources.GetObject("$this.Icon");
+			this.Text = "Sending Devices to Website";
+			this.Size = new Size(290, 70);
+			this.StartPosition = FormStartPosition.CenterParent;
+			this.FormBorderStyle = FormBorderStyle.Fixed3D;
+			this.MaximizeBox = false;
+			this.MinimizeBox = false;
+
+			pgBar = new ProgressBar();
+			pgBar.Parent = this;
+			pgBar.Width = 260;
+			pgBar.Location = new Point(10, 10);
+			pgBar.Style = ProgressBarStyle.Continuous;
+
+			bw.WorkerSupportsCancellation = true;
+			bw.WorkerReportsProgress = true;
+			bw.DoWork += new DoWorkEventHandler(Server.sendPrinters);
+			bw.ProgressChanged += new ProgressChangedEventHandler(this.bw_ProgressChanged);
+			bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.bw_RunWorkerCompleted);
+			bw.RunWorkerAsync();
+			this.FormClosing += new FormClosingEventHandler(this.closeWorker);
+		}
+
+		private void bw_ProgressChanged(object sender, ProgressChangedEventArgs e) {
+			pgBar.Value = e.ProgressPercentage;
+		}
+
+		private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
+			if (e.Cancelled == true) {
+				this.DialogResult = DialogResult.Cancel;
+			} else if (!(e.Error == null)) {
+				Console.WriteLine("Worker Error: " + e.Error.Message);
+				Console.WriteLine(e.Error.StackTrace);
+			} else {
+				this.DialogResult = DialogResult.OK;
+			}
+			this.Close();
+		}
+
+		private void closeWorker(object sender, FormClosingEventArgs evt) {
+			if (this.bw.WorkerSupportsCancellation) {
+				this.bw.CancelAsync();
+			}
+		}
+
+		private void InitializeComponent() {
+			ComponentResourceManager resources = new ComponentResourceManager(typeof(frmSendPrinters));
+			this.SuspendLayout();
+			this.ClientSize = new Size(292, 273);
+			this.Font = new Font("Segoe UI", 9F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+			this.FormBorderStyle = FormBorderStyle.Fixed3D;
+			this.Icon = (Icon)resources.GetObject("$this.Icon");
+			this.Name = "frmSendPrinters";
+			this.ResumeLayout(false);
+		}
+	}
+
+	public class frmAddPrinter : Form
+	{
+		private TextBox txtIp;
+		private TextBox txtCommunity;
+		private TextBox txtTimeout;
+		private ComboBox cbSNMPVersion;
+		private TextBox txtUsername;
+		private ComboBox cbAuthProtocol;
+		private TextBox txtAuthKey;
+
+		private ComboBox cbPrivProtocol;
+		private TextBox txtPrivKey;
+
+		public frmAddPrinter()
+		{
+			ComponentResourceManager resources = new ComponentResourceManager(typeof(frmAddPrinter));
+			this.Icon = (Icon)resources.GetObject("$this.Icon");
+
+			LabradorSettings settings = LabradorSettings.load();
+			this.Font = new Font("Segoe UI", 9);
+			this.Text = "Add Printer";
+			this.Size = new Size(290, 340);
+			this.StartPosition = FormStartPosition.CenterParent;
+			this.FormBorderStyle = FormBorderStyle.Fixed3D;
+			this.MaximizeBox = false;
+			this.MinimizeBox = false;
+
+			Label lblIp = new Label();
+			lblIp.Text = "IP Address :";
+			lblIp.Font = new Font(lblIp.Font, FontStyle.Bold);
+			lblIp.TextAlign = ContentAlignment.MiddleRight;
+			lblIp.Width = 100;
+			lblIp.Location = new Point(0, 10);
+			lblIp.Parent = this;
+
+			txtIp = new TextBox();
+			txtIp.Width = 150;
+			txtIp.Location = new Point(110, 10);
+			txtIp.Parent = this;
+
+			Label lblCommunity = new Label();
+			lblCommunity.Text = "Community :";
+			lblCommunity.Font = new Font(lblCommunity.Font, FontStyle.Bold);
+			lblCommunity.TextAlign = ContentAlignment.MiddleRight;
+			lblCommunity.Width = 100;
+			lblCommunity.Location = new Point(0, 40);
+			lblCommunity.Parent = this;
+
+			txtCommunity = new TextBox();
+			txtCommunity.Width = 150;
+			txtCommunity.Location = new Point(110, 40);
+			txtCommunity.Parent = this;
+
+			Label lblTimeout = new Label();
+			lblTimeout.Text = "Timeout :";
+			lblTimeout.Font = new Font(lblTimeout.Font, FontStyle.Bold);
+			lblTimeout.TextAlign = ContentAlignment.MiddleRight;
+			lblTimeout.Width = 100;
+			lblTimeout.Location = new Point(0, 70);
+			lblTimeout.Parent = this;
+
+			txtTimeout = new TextBox();
+			txtTimeout.Text = settings.timeout.ToString();
+			txtTimeout.Width = 150;
+			txtTimeout.Location = new Point(110, 70);
+			txtTimeout.Parent = this;
+
+			Label lblSNMPVersion = new Label();
+			lblSNMPVersion.Text = "SNMP Version :";
+			lblSNMPVersion.Font = new Font(lblSNMPVersion.Font, FontStyle.Bold);
+			lblSNMPVersion.TextAlign = ContentAlignment.MiddleRight;
+			lblSNMPVersion.Width = 100;
+			lblSNMPVersion.Location = new Point(0, 100);
+			lblSNMPVersion.Parent = this;
+
+			Label lblUsername = new Label();
+			lblUsername.Text = "User Name :";
+			lblUsername.Font = new Font(lblUsername.Font, FontStyle.Bold);
+			lblUsername.TextAlign = ContentAlignment.MiddleRight;
+			lblUsername.Width = 100;
+			lblUsername.Location = new Point(0, 130);
+			lblUsername.Parent = this;
+
+			txtUsername = new TextBox();
+			txtUsername.Width = 150;
+			txtUsername.Location = new Point(110, 130);
+			txtUsername.Parent = this;
+			txtUsername.Enabled = false;
+
+			Label lblAuthProtocol = new Label();
+			lblAuthProtocol.Text = "Auth Protocol :";
+			lblAuthProtocol.Font = new Font(lblAuthProtocol.Font, FontStyle.Bold);
+			lblAuthProtocol.TextAlign = ContentAlignment.MiddleRight;
+			lblAuthProtocol.Width = 100;
+			lblAuthProtocol.Location = new Point(0, 160);
+			lblAuthProtocol.Parent = this;
+
+			cbAuthProtocol = new ComboBox();
+			cbAuthProtocol.Items.Add("None");
+			cbAuthProtocol.Items.Add("MD5");
+			cbAuthProtocol.Items.Add("SHA");
+			cbAuthProtocol.DropDownStyle = ComboBoxStyle.DropDownList;
+			cbAuthProtocol.Width = 150;
+			cbAuthProtocol.Location = new Point(110, 160);
+			cbAuthProtocol.Parent = this;
+			cbAuthProtocol.SelectedIndex = 0;
+			cbAuthProtocol.Enabled = false;
+
+			Label lblAuthKey = new Label();
+			lblAuthKey.Text = "Auth Key :";
+			lblAuthKey.Font = new Font(lblAuthKey.Font, FontStyle.Bold);
+			lblAuthKey.TextAlign = ContentAlignment.MiddleRight;
+			lblAuthKey.Width = 100;
+			lblAuthKey.Location = new Point(0, 190);
+			lblAuthKey.Parent = this;
+
+			txtAuthKey = new TextBox();
+			txtAuthKey.PasswordChar = '*';
+			txtAuthKey.Width = 150;
+			txtAuthKey.Location = new Point(110, 190);
+			txtAuthKey.Parent = this;
+			txtAuthKey.Enabled = false;
+
+			Label lblPrivProtocol = new Label();
+			lblPrivProtocol.Text = "Priv Protocol :";
+			lblPrivProtocol.Font = new Font(lblPrivProtocol.Font, FontStyle.Bold);
+			lblPrivProtocol.TextAlign = ContentAlignment.MiddleRight;
+			lblPrivProtocol.Width = 100;
+			lblPrivProtocol.Location = new Point(0, 220);
+			lblPrivProtocol.Parent = this;
+
+			cbPrivProtocol = new ComboBox();
+			cbPrivProtocol.Items.Add("None");
+			cbPrivProtocol.Items.Add("DES");
+			cbPrivProtocol.DropDownStyle = ComboBoxStyle.DropDownList;
+			cbPrivProtocol.Width = 150;
+			cbPrivProtocol.Location = new Point(110, 220);
+			cbPrivProtocol.Parent = this;
+			cbPrivProtocol.SelectedIndex = 0;
+			cbPrivProtocol.Enabled = false;
+
+			Label lblPrivKey = new Label();
+			lblPrivKey.Text = "Priv Key :";
+			lblPrivKey.Font = new Font(lblPrivKey.Font, FontStyle.Bold);
+			lblPrivKey.TextAlign = ContentAlignment.MiddleRight;
+			lblPrivKey.Width = 100;
+			lblPrivKey.Location = new Point(0, 250);
+			lblPrivKey.Parent = this;
+
+			txtPrivKey = new TextBox();
+			txtPrivKey.PasswordChar = '*';
+			txtPrivKey.Width = 150;
+			txtPrivKey.Location = new Point(110, 250);
+			txtPrivKey.Parent = this;
+			txtPrivKey.Enabled = false;
+
+			cbSNMPVersion = new ComboBox();
+			cbSNMPVersion.Items.Add("Version 1");
+			cbSNMPVersion.Items.Add("Version 2");
+			cbSNMPVersion.Items.Add("Version 3");
+			cbSNMPVersion.SelectedIndex = 0;
+			cbSNMPVersion.Width = 150;
+			cbSNMPVersion.Location = new Point(110, 100);
+			cbSNMPVersion.Parent = this;
+			cbSNMPVersion.SelectedIndexChanged += new EventHandler(cbSNMPVersion_SelectedIndexChanged);
+
+			Button addPrinter = new Button();
+			addPrinter.Text = "Add Printer";
+			addPrinter.Width = 100;
+			addPrinter.Location = new Point(95, 280);
+			addPrinter.Click += new EventHandler(this.addPrinter);
+			addPrinter.Parent = this;
+		}
+
+		private void addPrinter(object sender, EventArgs evt)
+		{
+			LabradorPrinter printer = new LabradorPrinter();
+			labIP ip = new labIP(txtIp.Text);
+			if (ip.ip == null)
+			{
+				MessageBox.Show("Invalid IP Address");
+				return;
+			}
+
+			printer.ipAddress = ip.ToString();
+			printer.community = txtCommunity.Text;
+			int timeout = -1;
+			Int32.TryParse(txtTimeout.Text, out timeout);
+			if (timeout < 800)
+			{
+				MessageBox.Show("Timeout must be an integer atleast 800 or greater");
+				return;
+			}
+
+			printer.timeout = timeout;
+			printer.manuAdded = true;
+			printer.snmpVersion = cbSNMPVersion.SelectedIndex + 1;
+
+			printer.snmpUser = txtUsername.Text;
+			printer.authProtocol = (string)cbAuthProtocol.SelectedItem;
+			printer.setAuthKey(txtAuthKey.Text);
+
+			printer.privProtocol = (string)cbPrivProtocol.SelectedItem;
+			printer.setPrivKey(txtPrivKey.Text);
+
+			LabradorSettings settings = LabradorSettings.load();
+			printer.port = settings.port;
+
+			OctetString[] result = labrador_snmp.walkRaw(printer, "1.3.6.1.2.1.2.2.1.6");
+			Console.WriteLine("results: " + result.Length);
+
+			if (result.Length == 0)
+			{
+				MessageBox.Show("Could not locate device.");
+				return;
+			}
+			string mac = null;
+			foreach (OctetString val in result)
+			{
+				Console.WriteLine("result length: " + val.GetRaw().Length);
+				if (val.GetRaw().Length == 6)
+				{
+					System.Net.NetworkInformation.PhysicalAddress add = val.ToPhysicalAddress();
+					Console.WriteLine(add);
+					mac = String.Join(":", add.GetAddressBytes().Select(z => z.ToString("X2")).ToArray());
+					break;
+				}
+			}
+
+			if (mac == null || mac.Equals(""))
+				MessageBox.Show("Could not locate device.", "Important Note", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+			else
+			{
+				printer.macAddress = mac;
+				printer.save();
+				MessageBox.Show("Device successfully added.");
+				this.DialogResult = DialogResult.OK;
+				this.Close();
+			}
+		}
+
+		private void cbSNMPVersion_SelectedIndexChanged(object sender, EventArgs e)
+		{
+			if (cbSNMPVersion.SelectedItem.Equals("Version 3"))
+			{
+				txtPrivKey.Enabled = true;
+				cbPrivProtocol.Enabled = true;
+				txtAuthKey.Enabled = true;
+				cbAuthProtocol.Enabled = true;
+				txtUsername.Enabled = true;
+			}
+			else
+			{
+				txtPrivKey.Enabled = false;
+				cbPrivProtocol.Enabled = false;
+				txtAuthKey.Enabled = false;
+				cbAuthProtocol.Enabled = false;
+				txtUsername.Enabled = false;
+			}
+		}
+
+		private void InitializeComponent()
+		{
+			ComponentResourceManager resources = new ComponentResourceManager(typeof(frmAddPrinter));
+			this.SuspendLayout();
+			this.ClientSize = new Size(292, 273);
+			this.Font = new Font("Segoe UI", 9F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+			this.FormBorderStyle = FormBorderStyle.Fixed3D;
+			this.Icon = (Icon)resources.GetObject("$this.Icon");
+			this.Name = "frmAddPrinter";
+			this.ResumeLayout(false);
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Labrador_device_scanner
+{
+	class MainClass
+	{
+		public static void Main (string[] args)
+		{
+		}
+	}
+}

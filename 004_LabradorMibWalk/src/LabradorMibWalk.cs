@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using teldefen;
+
+namespace Labrador_MibWalk
+{
+	class MainClass
+	{
+		public static void Main (string[] args)
+		{
+		}
+	}
+
+	public class LabradorMibWalk {
+		/// <summary>
+		/// Pretty printer handle
+		/// </summary>
+		private LabradorPrinter prn;
+		/// <summary>
+		/// List of results
+		/// </summary>
+		public List<string> results = new List<string>();
+
+		public LabradorMibWalk (LabradorPrinter prn) {
+			this.prn = prn;
+		}
+
+		public void walk(object sender, DoWorkEventArgs evt){
+
+			// limit the results
+			int MAX_ITEMS = 10;
+			int item_num = 0;
+
+			BackgroundWorker worker = null;
+
+			if(sender != null)
+				worker = sender as BackgroundWorker;
+
+			string next_oid = "1.3.1.6.1.2.1";
+			// value of the next oid
+			string value = "";
+
+			// while we're under the max items
+			while( item_num < MAX_ITEMS){
+
+				// if the background worker exists and has been cancelled,
+				// we should stop
+				if(worker != null){
+					if(worker.CancellationPending) {
+						evt.Cancel = true;
+						return;
+					}
+				}
+
+				// make up to 4 attempts
+				string[] temp = new string[0];
+				for(int i = 0; i < 4; i++ ){
+					// get the snmp oid
+					temp = labrador_snmp.getNext(prn, next_oid);
+
+					if(temp.Length == 2)
+						break;
+				}
+
+				// if we don't have 2 items out, then error out
+				if(temp.Length != 2)
+					return;
+
+				string j = String.Join(": ", temp);
+
+				next_oid = temp[0];
+				value = temp[1].Trim();
+
+				// check the value
+				if( !( ! value.Equals("EndOfMibView", StringComparison.OrdinalIgnoreCase 	) &&
+				   ! value.Equals("NoSuchName"  , StringComparison.OrdinalIgnoreCase 	) &&
+				   ! value.Equals("Null"        , StringComparison.OrdinalIgnoreCase 	) &&
+				   ! value.Equals("NoSuchInstance", StringComparison.OrdinalIgnoreCase )) ||
+				    value.Equals("NoSuchObject", StringComparison.OrdinalIgnoreCase )){
+					// no actual response, so increase the item num
+					item_num++;
+				}else {
+					// we've got an actual response, so reset the item num
+					item_num = 0;
+				}
+				// add the results into our list
+				results.Add(j);
+
+				if(worker != null)
+					worker.ReportProgress(0);
+			}
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace Labrador_script_reader
+{
+	class MainClass
+	{
+		public static void Main (string[] args)
+		{
+
+		}
+	}
+}

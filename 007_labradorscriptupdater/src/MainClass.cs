@@ -1,0 +1,10 @@
+using teldefen;
+namespace labrador_script_updater
+{
+	class MainClass
+	{
+		public static void Main (string[] args)
+		{
+		}
+	}
+}

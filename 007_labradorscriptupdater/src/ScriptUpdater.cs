@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using System.Net;
+using teldefen;
+using System.ComponentModel;
+namespace labrador_script_updater {
+
+	public class ScriptUpdater {
+		public string currentScript = "";
+
+		public ScriptUpdater () { }
+
+		public void update (object sender, DoWorkEventArgs evt) {
+			BackgroundWorker worker = null;
+			if ( sender != null) worker = sender as BackgroundWorker;
+			LabLogger.logMessage ("Updating MibScripts", System.Diagnostics.EventLogEntryType.Information);
+			teldefen.LabradorSettings settings = teldefen.LabradorSettings.load ();
+			string dir = teldefen.LabradorSettings.getAppDataDir () + "/mibScripts";
+			if (!Directory.Exists (dir))
+				Directory.CreateDirectory (dir);
+			string baseDir = Path.GetFullPath (dir).TrimEnd (Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+			
+			WebClient client = new WebClient ();
+			string list;
+			string[] a_list;
+			try {
+				list = client.DownloadString (settings.server + "labrador/mibScripts2/list.php");
+				list = list.Trim ();
+				a_list = list.Split ('\n');
+			} catch (Exception) {
+				teldefen.LabLogger.logMessage ("Failed to download the list of MibScripts", System.Diagnostics.EventLogEntryType.Error);
+				return;
+			}
+			int i = 0;
+			foreach (string m in a_list) {
+				currentScript = m;
+				if (worker != null && worker.CancellationPending) {
+					evt.Cancel = true;
+					break;
+				}
+				if (!m.Trim ().Equals ("")) {
+					try {
+						string target = Path.GetFullPath (Path.Combine (dir, m));
+						if (target.StartsWith (baseDir, StringComparison.Ordinal))
+							client.DownloadFile (settings.server + "labrador/mibScripts2/" + m, target);
+						else
+							teldefen.LabLogger.logMessage ("Skipped the MibScript:[" + m + "], its path lies outside " + baseDir, System.Diagnostics.EventLogEntryType.Error);
+					} catch (Exception e) {
+						teldefen.LabLogger.logMessage ("Failed to download the MibScript:[" + settings.server + "labrador/mibScripts2/" + m + "]\n" + e.Message + "\n" + e.GetType () + "\n" + e.StackTrace, System.Diagnostics.EventLogEntryType.Error);
+					}
+				}
+				i++;
+				int per = i * 100 / a_list.Length;
+				if (worker != null)
+					worker.ReportProgress (per);				
+			}
+		}
+	}
+}
