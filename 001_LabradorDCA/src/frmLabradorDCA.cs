@@ -1,5 +1,5 @@
 using Labrador_MibWalk;
-using Labrador_script_updater;
+using labrador_script_updater;
 using Labrador_server;
 using Newtonsoft.Json;
 using System;
