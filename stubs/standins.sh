@@ -3,7 +3,7 @@
 #   the printers (Debian's snmpd) on 127.0.0.2 and 127.0.0.3, UDP 16100;
 #   the Scout agent (Debian's socat) on 127.0.0.4, TCP 16100;
 #   the Labrador web server stand-in (stubs/DcaServer) on https://localhost:8443/.
-# Usage: stubs/standins.sh start | stop | test   (test: start, run every test, stop)
+# Usage: stubs/standins.sh start | stop | test [dotnet test options]   (test: start, run the tests, stop)
 cd "$(dirname "$0")/.."
 ROOT=$PWD
 RUN=/tmp/labrador-standins
@@ -34,7 +34,8 @@ case "$1" in
     stop) stop ;;
     test)
         mkdir -p "$RUN"; start_printers; start_scout; start_server
-        xvfb-run -a dotnet test "$ROOT/Labrador.slnx" 2>&1 | tee "$RUN/test.log"
+        shift
+        xvfb-run -a dotnet test "$ROOT/tests/Tests.csproj" "$@" 2>&1 | tee "$RUN/test.log"
         rc=${PIPESTATUS[0]}
         stop
         grep -E "Passed!|Failed!" "$RUN/test.log" | sed -E 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/\2 passed, \1 failed/'
