@@ -1,0 +1,53 @@
+#!/bin/bash
+# The lab for Scan for IP Ranges (ScanIP): two network namespaces joined by a veth, no default routes.
+#   labagent: lo and 10.77.0.1/24; /etc/netns/labagent/hosts maps this host's name to 10.77.0.1 alone.
+#   labprn:   the printer stand-in (Debian's snmpd, stubs/printer/snmpd.conf) on 10.77.0.5:16100, with a
+#             second interface 10.78.1.5/24 (a veth to nowhere), so its ipRouteDest holds 10.78.1.0.
+# Usage: stubs/lab.sh up | down      Run programs in it with: ip netns exec labagent COMMAND
+cd "$(dirname "$0")/.."
+ROOT=$PWD
+RUN=/tmp/labrador-lab
+
+down() {
+    if [ -f "$RUN/snmpd.pid" ]; then
+        pid=$(cat "$RUN/snmpd.pid")
+        kill "$pid" 2>/dev/null
+        for i in $(seq 20); do kill -0 "$pid" 2>/dev/null || break; sleep 0.25; done
+    fi
+    for ns in labagent labprn; do
+        ip netns del $ns 2>/dev/null
+        rm -rf /etc/netns/$ns
+    done
+    rmdir /etc/netns 2>/dev/null
+    rm -rf "$RUN"
+    return 0
+}
+
+up() {
+    down
+    mkdir -p "$RUN/snmp" /etc/netns/labagent
+    ip netns add labagent && ip netns add labprn || return 1
+    ip link add labveth0 type veth peer name labveth1 || return 1
+    ip link set labveth0 netns labagent
+    ip link set labveth1 netns labprn
+    ip -n labagent addr add 10.77.0.1/24 dev labveth0
+    ip -n labprn addr add 10.77.0.5/24 dev labveth1
+    ip -n labprn link add labveth2 type veth peer name labveth3
+    ip -n labprn addr add 10.78.1.5/24 dev labveth2
+    for l in lo labveth0; do ip -n labagent link set $l up; done
+    for l in lo labveth1 labveth2; do ip -n labprn link set $l up; done
+    printf '127.0.0.1 localhost\n10.77.0.1 %s\n' "$(hostname)" > /etc/netns/labagent/hosts
+    echo 'nameserver 127.0.0.1' > /etc/netns/labagent/resolv.conf
+    # The printer's config answers loopback only; the lab's community line is added beside it.
+    echo 'rocommunity public 10.77.0.0/24' > "$RUN/lab.conf"
+    SNMP_PERSISTENT_DIR="$RUN/snmp" ip netns exec labprn snmpd -C -c "$ROOT/stubs/printer/snmpd.conf,$RUN/lab.conf" \
+        -I -ifTable -Lf "$RUN/snmpd.log" -p "$RUN/snmpd.pid" udp:10.77.0.5:16100 || return 1
+    for i in 1 2 3 4 5 6 7 8 9 10; do [ -s "$RUN/snmpd.pid" ] && return 0; sleep 0.5; done
+    echo "lab: snmpd did not start, see $RUN/snmpd.log"; return 1
+}
+
+case "$1" in
+    up) up || { down; exit 1; } ;;
+    down) down ;;
+    *) echo "usage: $0 up|down"; exit 2 ;;
+esac
