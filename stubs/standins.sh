@@ -10,7 +10,18 @@ RUN=/tmp/labrador-standins
 PORT=8443
 
 start_printers() {
-    : # issue 2 / 4: snmpd for 127.0.0.2 (stubs/printer) and 127.0.0.3 (stubs/printer2)
+    # issue 2 / 4: one snmpd per stubs/printer*/snmpd.conf (its agentaddress: 127.0.0.2, 127.0.0.3 ...),
+    # no system config (-C), no interface table (-I -ifTable: the config gives the MAC), state in $RUN/<name>
+    for conf in "$ROOT"/stubs/printer*/snmpd.conf; do
+        name=$(basename "$(dirname "$conf")")
+        addr=$(awk '$1 == "agentaddress" { print $2 }' "$conf")
+        mkdir -p "$RUN/$name"; rm -f "$RUN/$name/snmpd.conf"
+        SNMP_PERSISTENT_DIR="$RUN/$name" MIBS= snmpd -C -c "$conf" -I -ifTable -Lf "$RUN/$name.log" -p "$RUN/$name.pid"
+        for i in $(seq 50); do
+            SNMP_PERSISTENT_DIR="$RUN/$name" MIBS= snmpget -v2c -c public -t 0.2 -r 0 "$addr" 1.3.6.1.2.1.1.5.0 >/dev/null 2>&1 && break
+            sleep 0.2
+        done
+    done
 }
 
 start_scout() {

@@ -20,6 +20,7 @@ namespace Labrador.Tests
         /// 127.0.0.2 - 127.0.0.5 only), logged in when asked, and empties the printers folder.</summary>
         public static LabradorSettings Settings(bool loggedIn = true)
         {
+            Directory.CreateDirectory(LabradorPrinter.printerDir);
             foreach (string f in Directory.GetFiles(LabradorPrinter.printerDir, "*.json")) File.Delete(f);
             LabradorSettings s = new LabradorSettings();
             s.server = Server;

@@ -175,9 +175,9 @@ namespace teldefen
         private static IPrivacyProvider getPrivacyProvider(LabradorPrinter prn)
         {
             IAuthenticationProvider auth = null;
-            if (prn.authProtocol != null)
+            if (prn.authProtocol != null && !prn.authProtocol.Equals("None"))
             {
-                            auth = GetAuthenticationProviderByName(prn.authProtocol, prn.authKey);
+                            auth = GetAuthenticationProviderByName(prn.authProtocol, prn.getAuthKey());
             }
             else
             {
@@ -187,7 +187,7 @@ namespace teldefen
             IPrivacyProvider privacy;
             if (prn.privProtocol != null && prn.privProtocol.Equals("DES"))
             {
-                privacy = new DESPrivacyProvider(new OctetString(prn.privKey), auth);
+                privacy = new DESPrivacyProvider(new OctetString(prn.getPrivKey()), auth);
             }
             else
             {
