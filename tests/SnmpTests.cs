@@ -41,6 +41,31 @@ namespace Labrador.Tests
 			}
 		}
 
+		/// <summary>v3 users of the printer: MD5 + DES (authPriv), SHA alone (authNoPriv), and none
+		/// (authProtocol "None", noAuthNoPriv); keys are stored encrypted as the forms store them.</summary>
+		[Fact]
+		public void V3ReadsThePrinterWithMd5DesShaAndNoAuthentication()
+		{
+			LabradorSettings s = TestEnv.Settings();
+			LabradorPrinter p = TestEnv.Printer(TestEnv.Printer1, 3);
+			p.snmpUser = "labrador";
+			p.authProtocol = "MD5";
+			p.setAuthKey("labauth-pass");
+			p.privProtocol = "DES";
+			p.setPrivKey("labpriv-pass");
+			ReadsPrinter(p, s);
+			p.snmpUser = "labsha";
+			p.authProtocol = "SHA";
+			p.setAuthKey("labsha-pass");
+			p.privProtocol = "None";
+			Assert.Equal("PRN-STANDIN-1", labrador_snmp.getOID(p, "1.3.6.1.2.1.1.5.0"));
+			Assert.Equal(new[] { "300", "9000", "20000" }, labrador_snmp.walk(p, Supplies + ".9.1"));
+			p.snmpUser = "labnone";
+			p.authProtocol = "None";
+			Assert.Equal("Lab room 1", labrador_snmp.getOID(p, "1.3.6.1.2.1.1.6.0"));
+			Assert.Equal(new[] { ".1.3.6.1.2.1.43.10.2.1.4.1.1", "12345" }, labrador_snmp.getNext(p, "1.3.6.1.2.1.43"));
+		}
+
 		[Fact]
 		public void WrongCommunityGivesNullAndEmptyResults()
 		{
