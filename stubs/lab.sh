@@ -40,10 +40,13 @@ up() {
     echo 'nameserver 127.0.0.1' > /etc/netns/labagent/resolv.conf
     # The printer's config answers loopback only; the lab's community line is added beside it.
     echo 'rocommunity public 10.77.0.0/24' > "$RUN/lab.conf"
-    SNMP_PERSISTENT_DIR="$RUN/snmp" ip netns exec labprn snmpd -C -c "$ROOT/stubs/printer/snmpd.conf,$RUN/lab.conf" \
+    SNMP_PERSISTENT_DIR="$RUN/snmp" MIBS= ip netns exec labprn snmpd -C -c "$ROOT/stubs/printer/snmpd.conf,$RUN/lab.conf" \
         -I -ifTable -Lf "$RUN/snmpd.log" -p "$RUN/snmpd.pid" udp:10.77.0.5:16100 || return 1
-    for i in 1 2 3 4 5 6 7 8 9 10; do [ -s "$RUN/snmpd.pid" ] && return 0; sleep 0.5; done
-    echo "lab: snmpd did not start, see $RUN/snmpd.log"; return 1
+    for i in $(seq 25); do
+        MIBS= ip netns exec labagent snmpget -v2c -c public -t 0.2 -r 0 10.77.0.5:16100 1.3.6.1.2.1.1.5.0 >/dev/null 2>&1 && return 0
+        sleep 0.2
+    done
+    echo "lab: the printer does not answer from labagent, see $RUN/snmpd.log"; return 1
 }
 
 case "$1" in

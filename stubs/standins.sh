@@ -32,6 +32,25 @@ start_server() {
     : # issue 3: stubs/DcaServer on https://localhost:$PORT/, data in $RUN/dcaserver, certificate trusted
 }
 
+# issue 7: the Lab tests (ScanIP) run only inside stubs/lab.sh's namespaces, after the others, when no
+# --filter is given or the filter names Lab.
+split_filter() {
+    ARGS=(); FILTER=
+    while [ $# -gt 0 ]; do
+        if [ "$1" = --filter ]; then FILTER=$2; shift; else ARGS+=("$1"); fi
+        shift
+    done
+}
+lab_filter() { [ -n "$FILTER" ] && echo "($FILTER)&$1" || echo "$1"; }
+test_lab() {
+    case "$FILTER" in ""|*Lab*) ;; *) return 0 ;; esac
+    bash "$ROOT/stubs/lab.sh" up || return 1
+    ip netns exec labagent dotnet test "$ROOT/tests/Tests.csproj" "${ARGS[@]}" --no-build --filter "$(lab_filter Category=Lab)" 2>&1 | tee -a "$RUN/test.log"
+    local r=${PIPESTATUS[0]}
+    bash "$ROOT/stubs/lab.sh" down
+    return $r
+}
+
 stop() {
     for p in "$RUN"/*.pid; do
         [ -f "$p" ] && kill "$(cat "$p")" 2>/dev/null
@@ -46,9 +65,11 @@ case "$1" in
     test)
         mkdir -p "$RUN"; start_printers; start_scout; start_server
         shift
-        xvfb-run -a dotnet test "$ROOT/tests/Tests.csproj" "$@" 2>&1 | tee "$RUN/test.log"
+        split_filter "$@"
+        xvfb-run -a dotnet test "$ROOT/tests/Tests.csproj" "${ARGS[@]}" --filter "$(lab_filter 'Category!=Lab')" 2>&1 | tee "$RUN/test.log"
         rc=${PIPESTATUS[0]}
         stop
+        test_lab || rc=1
         grep -E "Passed!|Failed!" "$RUN/test.log" | sed -E 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/\2 passed, \1 failed/'
         exit $rc ;;
     *) echo "usage: $0 start|stop|test"; exit 2 ;;
