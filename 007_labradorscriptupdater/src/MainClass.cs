@@ -5,6 +5,7 @@ namespace labrador_script_updater
 	{
 		public static void Main (string[] args)
 		{
+			new ScriptUpdater ().update (null, null);
 		}
 	}
 }
