@@ -18,7 +18,24 @@ start_scout() {
 }
 
 start_server() {
-    : # issue 3: stubs/DcaServer on https://localhost:$PORT/, data in $RUN/dcaserver, certificate trusted
+    # issue 3: stubs/DcaServer on https://localhost:$PORT/, data fresh from the seed in $RUN/dcaserver
+    # (its certificate server.pfx/.crt is kept between starts), the certificate trusted by the system and Mono.
+    local data="$RUN/dcaserver" crt=/usr/local/share/ca-certificates/labrador-dcaserver.crt
+    dotnet build -v q -nologo "$ROOT/stubs/DcaServer/DcaServer.csproj" >"$RUN/dcaserver-build.log" 2>&1 \
+        || { cat "$RUN/dcaserver-build.log"; return 1; }
+    mkdir -p "$data"
+    find "$data" -mindepth 1 -maxdepth 1 ! -name 'server.pfx' ! -name 'server.crt' -exec rm -rf {} +
+    dotnet "$ROOT/stubs/DcaServer/bin/Debug/net10.0/DcaServer.dll" "$data" "$PORT" >"$RUN/dcaserver.log" 2>&1 &
+    echo $! >"$RUN/dcaserver.pid"
+    for i in $(seq 100); do [ -f "$data/server.crt" ] && break; sleep 0.1; done
+    if ! cmp -s "$data/server.crt" "$crt"; then
+        cp "$data/server.crt" "$crt" && update-ca-certificates >/dev/null 2>&1
+    fi
+    for i in $(seq 100); do
+        (exec 3<>"/dev/tcp/127.0.0.1/$PORT") 2>/dev/null && return 0
+        sleep 0.2
+    done
+    echo "DcaServer did not answer, see $RUN/dcaserver.log"; return 1
 }
 
 stop() {
