@@ -29,7 +29,10 @@ start_server() {
     echo $! >"$RUN/dcaserver.pid"
     for i in $(seq 100); do [ -f "$data/server.crt" ] && break; sleep 0.1; done
     if ! cmp -s "$data/server.crt" "$crt"; then
-        cp "$data/server.crt" "$crt" && update-ca-certificates >/dev/null 2>&1
+        # An older certificate for localhost goes out first: cert-sync files both under one name, and
+        # replacing one by the other in a single run leaves neither in Mono's store.
+        [ -f "$crt" ] && rm "$crt" && update-ca-certificates >"$RUN/dcaserver-trust.log" 2>&1
+        cp "$data/server.crt" "$crt" && update-ca-certificates >>"$RUN/dcaserver-trust.log" 2>&1
     fi
     for i in $(seq 100); do
         (exec 3<>"/dev/tcp/127.0.0.1/$PORT") 2>/dev/null && return 0

@@ -20,8 +20,9 @@ if (!File.Exists(pfx))
     var san = new SubjectAlternativeNameBuilder();
     san.AddDnsName("localhost");
     req.CertificateExtensions.Add(san.Build());
-    req.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, false));
-    req.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, false));
+    // Its own issuer (CA, keyCertSign), so a store that holds it can anchor the chain with it.
+    req.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+    req.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment | X509KeyUsageFlags.KeyCertSign, true));
     req.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
     using X509Certificate2 made = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
     File.WriteAllBytes(pfx, made.Export(X509ContentType.Pfx));
