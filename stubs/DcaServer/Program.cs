@@ -12,6 +12,7 @@ object gate = new object();
 // First start: seed data and a certificate for the name localhost.
 if (!File.Exists(Path.Combine(data, "accounts.json")))
     CopyDir(Path.Combine(AppContext.BaseDirectory, "seed"), data);
+foreach (string dir in new[] { "commands", "updates", "devices", "mibwalks" }) Directory.CreateDirectory(Path.Combine(data, dir));
 string pfx = Path.Combine(data, "server.pfx");
 if (!File.Exists(pfx))
 {
