@@ -1,5 +1,6 @@
 // J5 and J16's discovery with scanip: ScanIP probes whole /24s, so these run only inside stubs/lab.sh's
 // namespace (stubs/standins.sh test runs them with ip netns exec labagent) and stop before any scan elsewhere.
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -17,14 +18,17 @@ namespace Labrador.Tests
         // The agent's own /24, and the printer's second network from its ipRouteDest.
         static readonly string[] Found = { "10.77.0.1 - 10.77.0.254", "10.78.1.1 - 10.78.1.254" };
 
-        /// <summary>Fails unless this namespace's IPv4 addresses are 127.0.0.1 and the lab's 10.77.0.1 alone;
-        /// then writes settings with loopback and lab ranges only, port 16100.</summary>
+        static string[] V4(IEnumerable<IPAddress> a) =>
+            a.Where(i => i.AddressFamily == AddressFamily.InterNetwork).Select(i => i.ToString()).Distinct().OrderBy(i => i).ToArray();
+
+        /// <summary>Fails unless this namespace's IPv4 addresses are 127.0.0.1 and the lab's 10.77.0.1 alone, and
+        /// ScanIP's own list (the host name's addresses) is 10.77.0.1; then writes settings with loopback ranges,
+        /// port 16100, a short timeout and community public.</summary>
         static LabradorSettings LabSettings()
         {
-            string[] local = NetworkInterface.GetAllNetworkInterfaces().SelectMany(i => i.GetIPProperties().UnicastAddresses)
-                .Select(u => u.Address).Concat(Dns.GetHostEntry(Dns.GetHostName()).AddressList)
-                .Where(a => a.AddressFamily == AddressFamily.InterNetwork).Select(a => a.ToString()).Distinct().OrderBy(a => a).ToArray();
-            Assert.True(local.SequenceEqual(new[] { "10.77.0.1", "127.0.0.1" }), "not in the lab (stubs/lab.sh): " + string.Join(", ", local));
+            Assert.Equal(new[] { "10.77.0.1", "127.0.0.1" }, V4(NetworkInterface.GetAllNetworkInterfaces()
+                .SelectMany(i => i.GetIPProperties().UnicastAddresses).Select(u => u.Address)));
+            Assert.Equal(new[] { "10.77.0.1" }, V4(Dns.GetHostEntry(Dns.GetHostName()).AddressList));
             LabradorSettings s = TestEnv.Settings();
             s.timeout = 300;
             s.communities = new JArray("public");
