@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Labrador_server;
+using Newtonsoft.Json.Linq;
 using teldefen;
 using Xunit;
 
@@ -36,7 +37,6 @@ namespace Labrador.Tests
         public void LabServiceRound()
         {
             // No credentials: nothing is scanned.
-            Directory.CreateDirectory(LabradorPrinter.printerDir); // TestEnv.Settings lists it
             TestEnv.Settings(false);
             Call(new LabService.LabService(), "doWork");
             Assert.Empty(Directory.GetFiles(LabradorPrinter.printerDir, "*.json"));
@@ -67,6 +67,7 @@ namespace Labrador.Tests
             {
                 string sent = Path.Combine(Data, "devices", TestEnv.SiteId.ToString(), p.macAddress.Replace(":", "") + ".json");
                 Assert.True(File.GetLastWriteTime(sent) > start, sent);
+                if (p.ipAddress == TestEnv.Printer1) Assert.NotEmpty(JObject.Parse(File.ReadAllText(sent))["supplies"]); // scanned
             }
             foreach (string script in Directory.GetFiles(Path.Combine(Data, "mibScripts")).Where(f => !f.EndsWith("list.txt")))
                 Assert.True(File.Exists(Path.Combine(LabradorSettings.getAppDataDir(), "mibScripts", Path.GetFileName(script))), script);
@@ -75,7 +76,6 @@ namespace Labrador.Tests
         [Fact]
         public void UpdaterRound()
         {
-            Directory.CreateDirectory(LabradorPrinter.printerDir);
             TestEnv.Settings();
             LabLogger.logMessage("ServiceTests"); // LabLogger keeps Mono's default event log
             string logDir = Path.Combine(Path.GetTempPath(), "labrador-servicetests-eventlog");
@@ -86,9 +86,7 @@ namespace Labrador.Tests
             try
             {
                 // A queued command and a newer version on the server.
-                Directory.CreateDirectory(Path.Combine(Data, "commands"));
                 File.WriteAllText(Path.Combine(Data, "commands", TestEnv.SiteId + ".txt"), "RESTART\n");
-                Directory.CreateDirectory(updates);
                 File.WriteAllText(Path.Combine(updates, "LabradorDCA-99.0.exe"), "stand-in installer\n");
                 File.WriteAllText(Path.Combine(updates, "version.json"), "{\"version\": \"99.0\", \"fileName\": \"LabradorDCA-99.0.exe\"}");
                 up = new Updater.Updater();
@@ -110,7 +108,7 @@ namespace Labrador.Tests
             {
                 Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
                 if (up != null) ((IDisposable)typeof(Updater.Updater).GetField("_timer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(up)).Dispose();
-                if (Directory.Exists(updates)) Directory.Delete(updates, true);
+                foreach (string f in Directory.GetFiles(updates)) File.Delete(f);
                 File.Delete(download);
             }
         }
