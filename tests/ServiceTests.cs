@@ -98,9 +98,11 @@ namespace Labrador.Tests
                 Assert.Contains("New update found", log);
                 Assert.DoesNotContain("DCA is up-to-date", log);
 
-                // Nothing newer: up-to-date.
-                File.Delete(Path.Combine(updates, "version.json"));
+                // Nothing newer than VERSION: up-to-date.
+                File.WriteAllText(Path.Combine(updates, "version.json"), "{\"version\": \"" + LabradorSettings.VERSION + "\", \"fileName\": \"LabradorDCA-99.0.exe\"}");
+                File.Delete(download);
                 Call(up, "OnTimer", null, null);
+                Assert.False(File.Exists(download));
                 log = string.Concat(Directory.GetFiles(Path.Combine(logDir, "LabUpdaterLog")).Select(File.ReadAllText));
                 Assert.Contains("DCA is up-to-date", log);
             }
