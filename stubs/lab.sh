@@ -4,6 +4,7 @@
 #   labprn:   the printer stand-in (Debian's snmpd, stubs/printer/snmpd.conf) on 10.77.0.5:16100, with a
 #             second interface 10.78.1.5/24 (a veth to nowhere), so its ipRouteDest holds 10.78.1.0.
 # Usage: stubs/lab.sh up | down      Run programs in it with: ip netns exec labagent COMMAND
+# down also removes /usr/share/CyriVio/LabradorSettings.json when it holds the lab's ranges or scanip / cleanPrinters.
 cd "$(dirname "$0")/.."
 ROOT=$PWD
 RUN=/tmp/labrador-lab
@@ -51,6 +52,12 @@ up() {
 
 case "$1" in
     up) up || { down; exit 1; } ;;
-    down) down ;;
+    down)
+        down
+        # Settings a try in the lab left with its ranges or scanip / cleanPrinters would scan outside it: drop them.
+        f=/usr/share/CyriVio/LabradorSettings.json
+        if grep -qE '"10\.7[78]\.|"(scanip|cleanPrinters)": true' "$f" 2>/dev/null; then
+            rm -f "$f"; echo "lab: removed $f (it held the lab's ranges or scanip / cleanPrinters); log in again"
+        fi ;;
     *) echo "usage: $0 up|down"; exit 2 ;;
 esac

@@ -13,8 +13,11 @@ using Xunit;
 namespace Labrador.Tests
 {
     [Trait("Category", "Lab")]
-    public class LabTests
+    public class LabTests : System.IDisposable
     {
+        // Leaves loopback-only settings behind, so nothing outside the lab probes the lab's ranges.
+        public void Dispose() => TestEnv.Settings();
+
         // The agent's own /24, and the printer's second network from its ipRouteDest.
         static readonly string[] Found = { "10.77.0.1 - 10.77.0.254", "10.78.1.1 - 10.78.1.254" };
 
