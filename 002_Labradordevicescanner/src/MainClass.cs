@@ -4,6 +4,7 @@ namespace Labrador_device_scanner
 	{
 		public static void Main (string[] args)
 		{
+			new DeviceScanner ().scanPrinters (null, null);
 		}
 	}
 }

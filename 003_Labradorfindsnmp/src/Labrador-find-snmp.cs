@@ -19,6 +19,7 @@ namespace Labrador_find_snmp
 	{
 		public static void Main (string[] args)
 		{
+			new Scanner ().scan (null, null);
 		}
 	}
 

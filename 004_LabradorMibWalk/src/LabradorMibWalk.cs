@@ -9,6 +9,18 @@ namespace Labrador_MibWalk
 	{
 		public static void Main (string[] args)
 		{
+			if (args.Length < 1) {
+				Console.WriteLine ("usage: mono LabradorMibWalk.exe IP [community]");
+				return;
+			}
+			LabradorPrinter prn = new LabradorPrinter ();
+			prn.ipAddress = args [0];
+			if (args.Length > 1)
+				prn.community = args [1];
+			LabradorMibWalk walker = new LabradorMibWalk (prn);
+			walker.walk (null, null);
+			foreach (string line in walker.results)
+				Console.WriteLine (line);
 		}
 	}
 
