@@ -14,7 +14,10 @@ start_printers() {
 }
 
 start_scout() {
-    : # issue 4: socat on 127.0.0.4:16100 answering stubs/scout
+    # socat on 127.0.0.4:16100 answering stubs/scout: one answer.sh per connection
+    socat TCP-LISTEN:16100,bind=127.0.0.4,reuseaddr,fork \
+        EXEC:"bash $ROOT/stubs/scout/answer.sh $ROOT/stubs/scout/scout.xml" &
+    echo $! > "$RUN/scout.pid"
 }
 
 start_server() {
