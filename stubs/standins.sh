@@ -11,6 +11,10 @@ PORT=8443
 
 start_printers() {
     : # issue 2 / 4: snmpd for 127.0.0.2 (stubs/printer) and 127.0.0.3 (stubs/printer2)
+    # issue 4: the second printer, no system config (-C), no interface table (-I -ifTable: the config gives the MAC)
+    mkdir -p "$RUN/printer2"
+    SNMP_PERSISTENT_DIR="$RUN/printer2" MIBS= snmpd -C -c "$ROOT/stubs/printer2/snmpd.conf" -I -ifTable \
+        -Lf "$RUN/printer2.log" -p "$RUN/printer2.pid"
 }
 
 start_scout() {
