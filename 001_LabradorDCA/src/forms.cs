@@ -10,6 +10,8 @@ using Newtonsoft.Json;
 using Lextm.SharpSnmpLib;
 using teldefen;
 using Labrador_server;
+using Labrador_find_snmp;
+using labrador_script_updater;
 
 namespace Labrador_DCA {
 	public class frmFindIPRanges : Form {
@@ -468,6 +470,331 @@ namespace Labrador_DCA {
 			this.Icon = (Icon)resources.GetObject("$this.Icon");
 			this.Name = "frmAddPrinter";
 			this.ResumeLayout(false);
+		}
+	}
+
+	public class FrmLogin : Form {
+		private TextBox txtServer;
+		private TextBox txtUsername;
+		private TextBox txtPassword;
+
+		public FrmLogin() {
+			LabradorSettings settings = LabradorSettings.load();
+			this.Text = "Labrador Login";
+			this.Size = new Size(300, 170);
+			this.FormBorderStyle = FormBorderStyle.Fixed3D;
+			this.MaximizeBox = false;
+			this.MinimizeBox = false;
+			this.StartPosition = FormStartPosition.CenterScreen;
+
+			txtServer = addBox("Server :", settings.server, 10);
+			txtUsername = addBox("User Name :", settings.username, 40);
+			txtPassword = addBox("Password :", "", 70);
+			txtPassword.PasswordChar = '*';
+
+			Button login = new Button();
+			login.Text = "Login";
+			login.Width = 80;
+			login.Location = new Point(110, 100);
+			login.Click += new EventHandler(this.login);
+			login.Parent = this;
+			this.AcceptButton = login;
+		}
+
+		private TextBox addBox(string text, string value, int y) {
+			Label lbl = new Label();
+			lbl.Text = text;
+			lbl.TextAlign = ContentAlignment.MiddleRight;
+			lbl.Width = 90;
+			lbl.Location = new Point(0, y);
+			lbl.Parent = this;
+
+			TextBox box = new TextBox();
+			box.Text = value;
+			box.Width = 170;
+			box.Location = new Point(100, y);
+			box.Parent = this;
+			return box;
+		}
+
+		private void login(object sender, EventArgs evt) {
+			if (txtServer.Text.Trim().Equals("") || txtUsername.Text.Trim().Equals("") || txtPassword.Text.Equals("")) {
+				MessageBox.Show("Please enter the server, user name and password.");
+				return;
+			}
+			LabradorSettings settings = LabradorSettings.load();
+			settings.server = txtServer.Text;
+			settings.username = txtUsername.Text.Trim();
+			settings.setPassword(txtPassword.Text);
+			settings.save();
+			try {
+				if (Server.login()) {
+					this.DialogResult = DialogResult.OK;
+					this.Close();
+				} else {
+					MessageBox.Show("Invalid user name or password.");
+				}
+			} catch (System.Net.WebException ex) {
+				LabLogger.logMessage("Failed to connect to server", System.Diagnostics.EventLogEntryType.Error);
+				MessageBox.Show("Failed to connect to server. Check the Proxy Settings :: " + ex.Message + " ::", "Important Note", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+			}
+		}
+	}
+
+	public class frmAbout : Form {
+		public frmAbout() {
+			this.Text = "About";
+			this.Size = new Size(300, 210);
+			this.FormBorderStyle = FormBorderStyle.Fixed3D;
+			this.MaximizeBox = false;
+			this.MinimizeBox = false;
+			this.StartPosition = FormStartPosition.CenterParent;
+
+			PictureBox logo = new PictureBox();
+			logo.Image = Labrador_DCA.Properties.Resources.labDCAlogo3;
+			logo.SizeMode = PictureBoxSizeMode.StretchImage;
+			logo.Size = new Size(138, 65);
+			logo.Location = new Point(76, 10);
+			logo.Parent = this;
+
+			Label name = new Label();
+			name.Text = "Labrador Data Collection Agent";
+			name.TextAlign = ContentAlignment.MiddleCenter;
+			name.Width = 270;
+			name.Location = new Point(5, 85);
+			name.Parent = this;
+
+			Label version = new Label();
+			version.Text = "Version " + LabradorSettings.VERSION;
+			version.TextAlign = ContentAlignment.MiddleCenter;
+			version.Width = 270;
+			version.Location = new Point(5, 110);
+			version.Parent = this;
+
+			Button ok = new Button();
+			ok.Text = "OK";
+			ok.Width = 60;
+			ok.DialogResult = DialogResult.OK;
+			ok.Location = new Point(110, 140);
+			ok.Parent = this;
+			this.AcceptButton = ok;
+		}
+	}
+
+	public class frmFind : Form {
+		private ProgressBar pgBar;
+		private BackgroundWorker bw = new BackgroundWorker();
+
+		public frmFind() {
+			this.Text = "Finding Devices";
+			this.Size = new Size(290, 70);
+			this.StartPosition = FormStartPosition.CenterParent;
+			this.FormBorderStyle = FormBorderStyle.Fixed3D;
+			this.MaximizeBox = false;
+			this.MinimizeBox = false;
+
+			pgBar = new ProgressBar();
+			pgBar.Parent = this;
+			pgBar.Width = 260;
+			pgBar.Location = new Point(10, 10);
+			pgBar.Style = ProgressBarStyle.Continuous;
+
+			bw.WorkerSupportsCancellation = true;
+			bw.WorkerReportsProgress = true;
+			bw.DoWork += new DoWorkEventHandler(new Scanner().scan);
+			bw.ProgressChanged += new ProgressChangedEventHandler(this.bw_ProgressChanged);
+			bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.bw_RunWorkerCompleted);
+			bw.RunWorkerAsync();
+			this.FormClosing += new FormClosingEventHandler(this.closeWorker);
+		}
+
+		private void bw_ProgressChanged(object sender, ProgressChangedEventArgs e) {
+			pgBar.Value = e.ProgressPercentage;
+		}
+
+		private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
+			if (e.Cancelled == true) {
+				this.DialogResult = DialogResult.Cancel;
+			} else if (!(e.Error == null)) {
+				Console.WriteLine("Worker Error: " + e.Error.Message);
+				Console.WriteLine(e.Error.StackTrace);
+			} else {
+				this.DialogResult = DialogResult.OK;
+			}
+			this.Close();
+		}
+
+		private void closeWorker(object sender, FormClosingEventArgs evt) {
+			if (this.bw.WorkerSupportsCancellation) {
+				this.bw.CancelAsync();
+			}
+		}
+	}
+
+	public class frmUpdateScripts : Form {
+		private ProgressBar pgBar;
+		private BackgroundWorker bw = new BackgroundWorker();
+
+		public frmUpdateScripts() {
+			this.Text = "Updating Scripts";
+			this.Size = new Size(290, 70);
+			this.StartPosition = FormStartPosition.CenterParent;
+			this.FormBorderStyle = FormBorderStyle.Fixed3D;
+			this.MaximizeBox = false;
+			this.MinimizeBox = false;
+
+			pgBar = new ProgressBar();
+			pgBar.Parent = this;
+			pgBar.Width = 260;
+			pgBar.Location = new Point(10, 10);
+			pgBar.Style = ProgressBarStyle.Continuous;
+
+			bw.WorkerSupportsCancellation = true;
+			bw.WorkerReportsProgress = true;
+			bw.DoWork += new DoWorkEventHandler(new ScriptUpdater().update);
+			bw.ProgressChanged += new ProgressChangedEventHandler(this.bw_ProgressChanged);
+			bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.bw_RunWorkerCompleted);
+			bw.RunWorkerAsync();
+			this.FormClosing += new FormClosingEventHandler(this.closeWorker);
+		}
+
+		private void bw_ProgressChanged(object sender, ProgressChangedEventArgs e) {
+			pgBar.Value = e.ProgressPercentage;
+		}
+
+		private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
+			if (e.Cancelled == true) {
+				this.DialogResult = DialogResult.Cancel;
+			} else if (!(e.Error == null)) {
+				Console.WriteLine("Worker Error: " + e.Error.Message);
+				Console.WriteLine(e.Error.StackTrace);
+			} else {
+				this.DialogResult = DialogResult.OK;
+			}
+			this.Close();
+		}
+
+		private void closeWorker(object sender, FormClosingEventArgs evt) {
+			if (this.bw.WorkerSupportsCancellation) {
+				this.bw.CancelAsync();
+			}
+		}
+	}
+
+	public class frmIgnoreIP : Form {
+		public tabDiscoveryScan config;
+		private TextBox input;
+
+		public frmIgnoreIP() {
+			this.FormBorderStyle = FormBorderStyle.Fixed3D;
+			this.Text = "Add Ignored IP";
+			this.Size = new Size(250, 100);
+			this.StartPosition = FormStartPosition.CenterParent;
+			this.MaximizeBox = false;
+			this.MinimizeBox = false;
+
+			input = new TextBox();
+			input.Width = 200;
+			input.Location = new Point(20, 10);
+			input.Parent = this;
+
+			Button done = new Button();
+			done.Text = "Add";
+			done.Width = 60;
+			done.Click += new EventHandler(this.addIP);
+			done.Location = new Point(160, 40);
+			done.Parent = this;
+			this.AcceptButton = done;
+		}
+
+		private void addIP(object sender, EventArgs evt) {
+			labIP ip = new labIP(input.Text.Trim());
+			if (ip.ip == null) {
+				MessageBox.Show("Invalid IP Address");
+				return;
+			}
+			if (!config.IgnoreIPs.Items.Contains(ip)) {
+				System.Collections.Generic.List<labIP> ips = config.IgnoreIPs.Items.Cast<labIP>().ToList();
+				ips.Add(ip);
+				ips.Sort();
+				config.IgnoreIPs.Items.Clear();
+				config.IgnoreIPs.Items.AddRange(ips.ToArray());
+			}
+			this.Close();
+		}
+	}
+
+	public class frmAddIPRange : Form {
+		public tabDiscoveryScan config;
+		private TextBox txtStart;
+		private TextBox txtEnd;
+
+		public frmAddIPRange() {
+			this.FormBorderStyle = FormBorderStyle.Fixed3D;
+			this.Text = "Add IP Range";
+			this.Size = new Size(250, 130);
+			this.StartPosition = FormStartPosition.CenterParent;
+			this.MaximizeBox = false;
+			this.MinimizeBox = false;
+
+			Label lblStart = new Label();
+			lblStart.Text = "Start :";
+			lblStart.TextAlign = ContentAlignment.MiddleRight;
+			lblStart.Width = 50;
+			lblStart.Location = new Point(5, 10);
+			lblStart.Parent = this;
+
+			txtStart = new TextBox();
+			txtStart.Width = 160;
+			txtStart.Location = new Point(60, 10);
+			txtStart.Parent = this;
+
+			Label lblEnd = new Label();
+			lblEnd.Text = "End :";
+			lblEnd.TextAlign = ContentAlignment.MiddleRight;
+			lblEnd.Width = 50;
+			lblEnd.Location = new Point(5, 40);
+			lblEnd.Parent = this;
+
+			txtEnd = new TextBox();
+			txtEnd.Width = 160;
+			txtEnd.Location = new Point(60, 40);
+			txtEnd.Parent = this;
+
+			Button done = new Button();
+			done.Text = "Add";
+			done.Width = 60;
+			done.Click += new EventHandler(this.addRange);
+			done.Location = new Point(160, 70);
+			done.Parent = this;
+			this.AcceptButton = done;
+		}
+
+		private void addRange(object sender, EventArgs evt) {
+			labIP start = new labIP(txtStart.Text.Trim());
+			labIP end = new labIP(txtEnd.Text.Trim());
+			if (start.ip == null || end.ip == null) {
+				MessageBox.Show("Invalid IP Address");
+				return;
+			}
+			IPRange range = new IPRange(start, end);
+			System.Collections.Generic.List<IPRange> ranges = config.IPRanges.Items.Cast<IPRange>().ToList();
+			if (!ranges.Exists(r => r.CompareTo(range) == 0)) {
+				ranges.Add(range);
+				ranges.Sort();
+				config.IPRanges.Items.Clear();
+				config.IPRanges.Items.AddRange(ranges.ToArray());
+			}
+			this.Close();
+		}
+	}
+
+	public class ComboBoxItem {
+		public string text;
+		public string value;
+
+		public override string ToString() {
+			return text;
 		}
 	}
 }
