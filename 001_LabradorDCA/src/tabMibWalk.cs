@@ -238,9 +238,9 @@ namespace Labrador_DCA
 				}
 				
 			printer.snmpUser = txtUsername.Text;
-			printer.authProtocol = cbAuthProtocol.SelectedText;
+			printer.authProtocol = (string)cbAuthProtocol.SelectedItem;
 			printer.setAuthKey(txtAuthKey.Text);
-			printer.privProtocol = cbPrivProtocol.SelectedText;
+			printer.privProtocol = (string)cbPrivProtocol.SelectedItem;
 			printer.setPrivKey(txtPrivKey.Text);
 					
 			txtOutput.Text = "";
