@@ -182,6 +182,11 @@ namespace Labrador_DCA {
             port.Parent = this;
             port.Location = new Point(405, 175);
 
+            pbGreenOrb = new PictureBox();
+            pbGreenOrb.Size = new Size(16, 16);
+            pbGreenOrb.Location = new Point(612, 178);
+            pbGreenOrb.Parent = this;
+
             Label timeoutLabel = new Label();
             timeoutLabel.Text = "Timeout :";
             timeoutLabel.Font = new Font("Segoe UI", 8, FontStyle.Bold);
@@ -240,6 +245,7 @@ namespace Labrador_DCA {
 
 			IPEndPoint ipep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), pPort);
 			Socket newsock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+			newsock.ReceiveTimeout = 1000; // no answer in time: SocketException, the red orb
 
 			string welcome = "Hello, are you there?";
 			data = Encoding.ASCII.GetBytes(welcome);
@@ -254,7 +260,7 @@ namespace Labrador_DCA {
 			Console.WriteLine(Encoding.ASCII.GetString(data, 0, recv));
 
 			while (true) {
-				input = Console.ReadLine();
+				input = "exit"; // no console to read from: the check ends at the first answer
 				if (input == "exit") {
 					break;
 				}
@@ -278,10 +284,12 @@ namespace Labrador_DCA {
             Socket newsock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
             newsock.Bind(ipep);
+            newsock.ReceiveTimeout = 1000;
             Console.WriteLine("Waiting for a client...");
 
             IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
             EndPoint Remote = (EndPoint)(sender);
+            new Thread(() => { try { // echoes on its own thread, so udpClient can run; ends when nothing comes in time
 
             recv = newsock.ReceiveFrom(data, ref Remote);
 
@@ -297,6 +305,7 @@ namespace Labrador_DCA {
                 Console.WriteLine(Encoding.ASCII.GetString(data, 0, recv));
                 newsock.SendTo(data, recv, SocketFlags.None, Remote);
             }
+            } catch (SocketException) { } newsock.Close(); }) { IsBackground = true }.Start();
         }
 
         void addCommunity(Object sender, EventArgs e) {
