@@ -1,0 +1,208 @@
+// The desktop program (001) driven as a user drives it, under xvfb-run: forms made, boxes filled, buttons clicked.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
+using System.Drawing;
+using Labrador_DCA;
+using Newtonsoft.Json.Linq;
+using teldefen;
+using Xunit;
+
+namespace Labrador.Tests
+{
+    public class DesktopTests
+    {
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        static object Get(object o, string field) => o.GetType().GetField(field, Any).GetValue(o);
+        static void Type(object o, string box, string text) => ((Control)Get(o, box)).Text = text;
+        static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Any).Invoke(o, args);
+
+        /// <summary>Runs act, answering each message box (and each form named in close) Yes as it shows;
+        /// returns their texts.</summary>
+        static List<string> Answering(Action act, params string[] close)
+        {
+            var texts = new List<string>();
+            var t = new Timer { Interval = 50 };
+            t.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    if (f.DialogResult == DialogResult.None && (f.GetType().Name == "MessageBoxForm" || close.Contains(f.GetType().Name)))
+                    {
+                        texts.Add((f.GetType().GetField("msgbox_text", Any)?.GetValue(f) as string) ?? f.Text);
+                        f.DialogResult = DialogResult.Yes;
+                    }
+            };
+            t.Start();
+            try { act(); } finally { t.Dispose(); }
+            return texts;
+        }
+
+        /// <summary>Shows the form and clicks the button with this text.</summary>
+        static List<string> Click(Control c, string button)
+        {
+            if (c is Form f && !f.Visible) { f.Show(); Application.DoEvents(); }
+            Button b = c.Controls.OfType<Button>().First(x => x.Text == button);
+            return Answering(() => b.PerformClick());
+        }
+
+        /// <summary>Shows a tab page in a window, as the main window holds it (a grid binds its rows only there).</summary>
+        static T Shown<T>(T tab) where T : TabPage
+        {
+            var f = new Form();
+            new TabControl { Parent = f, Size = new Size(655, 370) }.TabPages.Add(tab);
+            f.Show();
+            Application.DoEvents();
+            return tab;
+        }
+
+        static LabradorPrinter SavedPrinter()
+        {
+            LabradorPrinter p = TestEnv.Printer();
+            p.macAddress = "02:00:00:00:00:02";
+            p.deviceType = "printer";
+            p.meters = new JArray { new JObject { ["label"] = "Total", ["count"] = 1200 }, new JObject { ["label"] = "Mono", ["count"] = 1000 } };
+            p.supplies = new JArray { new JObject { ["label"] = "Black Toner", ["capacity"] = "100", ["level"] = "40" } };
+            p.save();
+            return p;
+        }
+
+        [Fact]
+        public void DiscoveryListsAddRemoveAndSave()
+        {
+            LabradorSettings s = TestEnv.Settings();
+            var tab = new tabDiscoveryScan(s, null);
+            var range = new frmAddIPRange { config = tab };
+            Type(range, "txtStart", "127.0.0.1");
+            Type(range, "txtEnd", "127.0.0.1");
+            Assert.Empty(Click(range, "Add"));
+            foreach (string bad in new[] { "127.0.0.x", "" })
+            {
+                range = new frmAddIPRange { config = tab };
+                Type(range, "txtStart", "127.0.0.1");
+                Type(range, "txtEnd", bad);
+                Assert.Equal(new[] { "Invalid IP Address" }, Click(range, "Add"));
+            }
+            range = new frmAddIPRange { config = tab };
+            Type(range, "txtStart", "127.0.0.1");
+            Type(range, "txtEnd", "127.0.0.1");
+            Click(range, "Add");
+            Assert.Equal(new[] { "127.0.0.1 - 127.0.0.1", "127.0.0.2 - 127.0.0.5" }, tab.IPRanges.Items.Cast<object>().Select(o => o.ToString()));
+
+            foreach (string ip in new[] { "127.0.0.9", "127.0.0.3", "127.0.0.9", "300.1.1.1" })
+            {
+                var ignore = new frmIgnoreIP { config = tab };
+                Type(ignore, "input", ip);
+                Assert.Equal(ip == "300.1.1.1" ? 1 : 0, Click(ignore, "Add").Count(m => m == "Invalid IP Address"));
+            }
+            Assert.Equal(new[] { "127.0.0.3", "127.0.0.9" }, tab.IgnoreIPs.Items.Cast<object>().Select(o => o.ToString()));
+
+            tab.IPRanges.SelectedIndex = 1;
+            Click(tab, "Remove Range");
+            tab.IgnoreIPs.SelectedIndex = 0;
+            Click(tab, "Remove IP");
+            tab.IPRanges.SelectedIndex = -1;
+            Assert.Equal(new[] { "Please select an IP range from the list to remove." }, Click(tab, "Remove Range"));
+            tab.saveSettings(s);
+            Assert.Equal("[{\"start\":\"127.0.0.1\",\"end\":\"127.0.0.1\"}]", s.IPRanges.ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal("[\"127.0.0.9\"]", s.ignoreIPs.ToString(Newtonsoft.Json.Formatting.None));
+        }
+
+        [Fact]
+        public void PortCheckGreenWhenFreeRedWhenInUse()
+        {
+            var tab = new tabConfig(TestEnv.Settings());
+            var box = (TextBox)Get(tab, "port");
+            using (var held = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                held.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                held.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                int free;
+                using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) free = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+                foreach (var c in new[] { (free, 160), (((IPEndPoint)held.LocalEndPoint).Port, 0) })
+                {
+                    box.Text = c.Item1.ToString();
+                    Call(tab, "portCheck", box, new KeyEventArgs(Keys.Return));
+                    Assert.Equal(c.Item2, ((Bitmap)((PictureBox)Get(tab, "pbGreenOrb")).Image).GetPixel(8, 8).G);
+                }
+            }
+        }
+
+        [Fact]
+        public void DeviceGridDetailsSnmpMetersSuppliesDelete()
+        {
+            TestEnv.Settings();
+            LabradorPrinter p = SavedPrinter();
+            string file = "020000000002.json";
+            var tab = Shown(new tabDiscoveryScan(LabradorSettings.load(), null));
+            Assert.Equal("printer", tab.dvPrinters.Rows[0].Cells["Device Type"].Value);
+
+            var details = new frmPrnDetails(file, tab);
+            details.Show();
+            ((ComboBox)Get(details, "cbType")).SelectedIndex = 1;
+            details.Close();
+            Assert.Equal("other", LabradorPrinter.load(LabradorPrinter.printerDir + "/" + file).deviceType);
+            Assert.Equal("other", tab.dvPrinters.Rows[0].Cells["Device Type"].Value);
+
+            var snmp = new frmViewSNMP(file);
+            snmp.Show();
+            Type(snmp, "txtCommunity", "private");
+            ((ComboBox)Get(snmp, "cbSNMPVersion")).SelectedIndex = 2;
+            ((ComboBox)Get(snmp, "cbAuthProtocol")).SelectedIndex = 2;
+            Assert.Equal("Version 3", ((ComboBox)Get(snmp, "cbSNMPVersion")).Text);
+            snmp.Close();
+            LabradorPrinter saved = LabradorPrinter.load(LabradorPrinter.printerDir + "/" + file);
+            Assert.Equal(("private", 3, "SHA"), (saved.community, saved.snmpVersion, saved.authProtocol));
+
+            foreach (Form f in new Form[] { new frmViewMeters(file), new frmViewSupplies(saved) })
+            {
+                f.Show();
+                Application.DoEvents();
+                var grid = f.Controls.OfType<DataGridView>().Single();
+                Assert.Equal(f is frmViewMeters ? new object[] { "Total", 1200 } : new object[] { "Black Toner", 100, 40, 40 },
+                    grid.Rows[0].Cells.Cast<DataGridViewCell>().Select(c => c.Value));
+                Assert.Equal(f is frmViewMeters ? 2 : 1, grid.Rows.Count);
+                f.Close();
+            }
+
+            tab.dvPrinters.Rows[0].Selected = true;
+            Call(tab, "deleteDevice", null, EventArgs.Empty);
+            Assert.False(File.Exists(LabradorPrinter.printerDir + "/" + file));
+            Assert.Equal(0, tab.dvPrinters.Rows.Count);
+        }
+
+        [Fact]
+        public void SendMibWalkRefusesMissingEmail()
+        {
+            var frm = new frmSendMibWalk();
+            foreach (var box in new[] { "txtMono", "txtColor", "txtScan", "txtReason" }) Type(frm, box, "1");
+            Assert.Equal(new[] { "Please enter an email address." }, Click(frm, "Send Mib Walk"));
+            Assert.Equal(DialogResult.None, frm.DialogResult);
+            Type(frm, "txtEmail", "user@example.com");
+            Assert.Empty(Click(frm, "Send Mib Walk"));
+            Assert.Equal(DialogResult.OK, frm.DialogResult);
+        }
+
+        // logoutUser ends in Application.Restart, which would start the test host again; in a domain of its
+        // own there is no entry assembly, so Restart throws NotSupportedException instead, after the logout.
+        static void Logout()
+        {
+            try { Answering(() => frmLabradorDCA.logoutUser(null, EventArgs.Empty)); } catch (NotSupportedException) { }
+        }
+
+        [Fact]
+        public void LogoutClearsPasswordAndSite()
+        {
+            TestEnv.Settings();
+            AppDomain d = AppDomain.CreateDomain("logout", null, AppDomain.CurrentDomain.SetupInformation);
+            try { d.DoCallBack(Logout); } finally { AppDomain.Unload(d); }
+            LabradorSettings s = LabradorSettings.load();
+            Assert.Equal(("", 0, TestEnv.User), (s.getPassword(), s.siteid, s.username));
+        }
+    }
+}
