@@ -204,5 +204,13 @@ namespace Labrador.Tests
             LabradorSettings s = LabradorSettings.load();
             Assert.Equal(("", 0, TestEnv.User), (s.getPassword(), s.siteid, s.username));
         }
+
+        [Fact]
+        public void WorkDialogsRunToOk()
+        {
+            TestEnv.Settings();
+            foreach (Func<Form> make in new Func<Form>[] { () => new frmFind(), () => new frmUpdateScripts(), () => new frmScanPrn(), () => new frmSendPrinters() })
+                using (Form f = make()) Assert.Equal((f.Text, DialogResult.OK), (f.Text, f.ShowDialog()));
+        }
     }
 }
