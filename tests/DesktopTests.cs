@@ -23,20 +23,22 @@ namespace Labrador.Tests
         static void Type(object o, string box, string text) => ((Control)Get(o, box)).Text = text;
         static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Any).Invoke(o, args);
 
-        /// <summary>Runs act, answering each message box (and each form named in close) Yes as it shows;
-        /// returns their texts.</summary>
-        static List<string> Answering(Action act, params string[] close)
+        /// <summary>Runs act, answering each message box Yes as it shows (and handing each other dialog,
+        /// once, to other); returns the boxes' texts.</summary>
+        static List<string> Answering(Action act, Action<Form> other = null)
         {
             var texts = new List<string>();
+            var seen = new HashSet<Form>();
             var t = new Timer { Interval = 50 };
             t.Tick += (s, e) =>
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                    if (f.DialogResult == DialogResult.None && (f.GetType().Name == "MessageBoxForm" || close.Contains(f.GetType().Name)))
+                    if (f.GetType().Name == "MessageBoxForm" && f.DialogResult == DialogResult.None)
                     {
-                        texts.Add((f.GetType().GetField("msgbox_text", Any)?.GetValue(f) as string) ?? f.Text);
+                        texts.Add((string)f.GetType().GetField("msgbox_text", Any).GetValue(f));
                         f.DialogResult = DialogResult.Yes;
                     }
+                    else if (other != null && f.Modal && seen.Add(f)) other(f);
             };
             t.Start();
             try { act(); } finally { t.Dispose(); }
@@ -211,6 +213,52 @@ namespace Labrador.Tests
             TestEnv.Settings();
             foreach (Func<Form> make in new Func<Form>[] { () => new frmFind(), () => new frmUpdateScripts(), () => new frmScanPrn(), () => new frmSendPrinters() })
                 using (Form f = make()) Assert.Equal((f.Text, DialogResult.OK), (f.Text, f.ShowDialog()));
+        }
+
+        [Fact]
+        public void LoginRightAndWrong()
+        {
+            TestEnv.Settings(loggedIn: false);
+            foreach (var c in new[] { ("", "x", "Please enter the server, user name and password."), (TestEnv.User, "wrong", "Invalid user name or password."), (TestEnv.User, TestEnv.Password, null) })
+            {
+                var frm = new FrmLogin();
+                Type(frm, "txtServer", TestEnv.Server);
+                Type(frm, "txtUsername", c.Item1);
+                Type(frm, "txtPassword", c.Item2);
+                Assert.Equal(c.Item3 == null ? new string[0] : new[] { c.Item3 }, Click(frm, "Login"));
+                Assert.Equal(c.Item3 == null ? DialogResult.OK : DialogResult.None, frm.DialogResult);
+            }
+            LabradorSettings s = LabradorSettings.load();
+            Assert.Equal(("https://localhost:8443/", TestEnv.User, TestEnv.Password, TestEnv.SiteId), (s.server, s.username, s.getPassword(), s.siteid));
+        }
+
+        [Fact]
+        public void MainWindowShowsSiteAndSaves()
+        {
+            TestEnv.Settings();
+            SavedPrinter();
+            var main = new frmLabradorDCA();
+            main.Show();
+            Application.DoEvents();
+            Assert.Equal("Labrador Data Collection Agent - Demo Site", main.Text);
+            Assert.Equal(new labIP(TestEnv.Printer1), main.discoveryTab.dvPrinters.Rows[0].Cells["IP"].Value);
+            LabradorSettings site = LabradorSettings.load();
+            Assert.Equal(site.city, ((TextBox)Get(main.configTab, "city")).Text);
+
+            Type(main.configTab, "address", "1 Test Way");
+            Type(main.configTab, "timeout", "1500");
+            var add = new frmAddCommunity(main.configTab);
+            Type(add, "input", "private");
+            Click(add, "Add");
+            Assert.Equal(new[] { "Are you sure that you want to save?", "Your settings have been saved on the server." }, Click(main, "Save"));
+            LabradorSettings saved = LabradorSettings.load();
+            Assert.Equal(("1 Test Way", 1500, "[\"public\",\"private\"]"), (saved.address, saved.timeout, saved.communities.ToString(Newtonsoft.Json.Formatting.None)));
+            Assert.Equal("1 Test Way", Labrador_server.Server.loadSiteInfo().address);
+
+            var titles = new List<string>();
+            Answering(() => main.showAbout(null, EventArgs.Empty), f => { titles.Add(f.Controls.OfType<Label>().Last().Text); f.AcceptButton.PerformClick(); });
+            Assert.Equal(new[] { "Version " + LabradorSettings.VERSION }, titles);
+            main.Close();
         }
     }
 }
