@@ -45,10 +45,11 @@ namespace Labrador.Tests
             return texts;
         }
 
-        /// <summary>Shows the form and clicks the button with this text.</summary>
+        /// <summary>Shows the form (or tab) and clicks the button with this text.</summary>
         static List<string> Click(Control c, string button)
         {
             if (c is Form f && !f.Visible) { f.Show(); Application.DoEvents(); }
+            if (c is TabPage p) (p.Parent as TabControl)?.SelectTab(p);
             Button b = c.Controls.OfType<Button>().First(x => x.Text == button);
             return Answering(() => b.PerformClick());
         }
@@ -208,11 +209,21 @@ namespace Labrador.Tests
         }
 
         [Fact]
-        public void WorkDialogsRunToOk()
+        public void StartScanFindsUpdatesScansAndSends()
         {
             TestEnv.Settings();
-            foreach (Func<Form> make in new Func<Form>[] { () => new frmFind(), () => new frmUpdateScripts(), () => new frmScanPrn(), () => new frmSendPrinters() })
-                using (Form f = make()) Assert.Equal((f.Text, DialogResult.OK), (f.Text, f.ShowDialog()));
+            var main = new frmLabradorDCA();
+            main.Show();
+            var forms = new List<Form>();
+            Answering(() => Click(main.discoveryTab, "Start Scan"), forms.Add);
+            // each of the four dialogs seen ended OK (a fast one may close unseen); their work shows below
+            Assert.NotEmpty(forms);
+            Assert.All(forms, f => Assert.Equal(DialogResult.OK, f.DialogResult));
+            Assert.True(File.Exists(LabradorSettings.getAppDataDir() + "/mibScripts/1.3.6.1.4.1.2435.ls"));
+            DataGridViewRow row = main.discoveryTab.dvPrinters.Rows.Cast<DataGridViewRow>().Single(r => r.Cells["IP"].Value.Equals(new labIP(TestEnv.Printer1)));
+            Assert.Equal(("02:00:4C:42:00:01", 12345), (row.Cells["MAC Address"].Value, row.Cells["Mono"].Value));
+            Assert.Contains("12345", File.ReadAllText("/tmp/labrador-standins/dcaserver/devices/1/02004C420001.json"));
+            main.Close();
         }
 
         [Fact]
