@@ -264,12 +264,12 @@ namespace Labrador_DCA
 		private int walk_index = 0;
 		private void bw_ProgressChanged(object sender, ProgressChangedEventArgs e)
 			{
-			if (walk_index < walker.results.Count - 1)
+			string output = "";
+			while (walk_index < walker.results.Count)
 				{
-				walk_index = walker.results.Count - 1;
-				string output = (string)walker.results[walk_index];
-				txtOutput.AppendText(output + "\r\n");
+				output += (string)walker.results[walk_index++] + "\r\n";
 				}
+			if (output != "") txtOutput.AppendText(output);
 			}
 		
 		//Event Handler for bw.RunWorkerCompleted
