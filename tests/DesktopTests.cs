@@ -271,5 +271,63 @@ namespace Labrador.Tests
             Assert.Equal(new[] { "Version " + LabradorSettings.VERSION }, titles);
             main.Close();
         }
+
+        static void V3(object form, string version, string user)
+        {
+            ((ComboBox)Get(form, version)).SelectedIndex = 2;
+            Type(form, "txtUsername", user);
+            ((ComboBox)Get(form, "cbAuthProtocol")).SelectedIndex = 1;
+            Type(form, "txtAuthKey", "labauth-pass");
+            ((ComboBox)Get(form, "cbPrivProtocol")).SelectedIndex = 1;
+            Type(form, "txtPrivKey", "labpriv-pass");
+        }
+
+        [Fact]
+        public void AddPrinterByMacV1V3AndNobody()
+        {
+            TestEnv.Settings();
+            string file = LabradorPrinter.printerDir + "/02004C420001.json";
+            foreach (var c in new[] { (TestEnv.Printer1, 1, "Device successfully added."), (TestEnv.Printer1, 3, "Device successfully added."), (TestEnv.Nobody, 1, "Could not locate device.") })
+            {
+                var frm = new frmAddPrinter();
+                Type(frm, "txtIp", c.Item1);
+                Type(frm, "txtCommunity", "public");
+                if (c.Item2 == 3) V3(frm, "cbSNMPVersion", "labrador");
+                Assert.Equal(new[] { c.Item3 }, Click(frm, "Add Printer"));
+                Assert.Equal(c.Item1 == TestEnv.Printer1, File.Exists(file));
+                if (File.Exists(file))
+                {
+                    LabradorPrinter p = LabradorPrinter.load(file);
+                    Assert.Equal((c.Item2, true, c.Item2 == 3 ? "DES" : "None"), (p.snmpVersion, p.manuAdded, p.privProtocol));
+                    File.Delete(file);
+                }
+            }
+        }
+
+        [Fact]
+        public void MibWalkV3ThenSubmit()
+        {
+            TestEnv.Settings();
+            var tab = Shown(new tabMibWalk(LabradorSettings.load()));
+            Type(tab, "txtIP", TestEnv.Printer1);
+            V3(tab, "cbVersion", "labrador");
+            var sent = new List<Form>();
+            Answering(() =>
+            {
+                Click(tab, "Perform Mib Walk");
+                for (int i = 0; i < 600 && ((Button)Get(tab, "btnMibWalk")).Text != "Perform Mib Walk"; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+            }, f =>
+            {
+                sent.Add(f);
+                foreach (var box in new[] { "txtMono", "txtColor", "txtScan", "txtReason" }) Type(f, box, "1");
+                Type(f, "txtEmail", "user@example.com");
+                f.Controls.OfType<Button>().Single().PerformClick();
+            });
+            Assert.Single(sent);
+            Assert.Contains("Laser printer stand-in", ((TextBox)Get(tab, "txtOutput")).Text);
+            string walk = File.ReadAllText(Directory.GetFiles("/tmp/labrador-standins/dcaserver/mibwalks/1").Single());
+            Assert.Contains("12345", walk);
+            Assert.Contains("user@example.com", walk);
+        }
     }
 }
