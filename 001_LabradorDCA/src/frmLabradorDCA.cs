@@ -178,7 +178,8 @@ namespace Labrador_DCA
         
         private void OpenDataFolder(object sender, System.EventArgs e)
         {
-            Process.Start(teldefen.LabradorSettings.getAppDataDir());
+            if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", teldefen.LabradorSettings.getAppDataDir()); // Mono cannot shell-open a folder
+            else Process.Start(teldefen.LabradorSettings.getAppDataDir());
         }
 
         public static void logoutUser(object sender, System.EventArgs e)
