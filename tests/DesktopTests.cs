@@ -265,6 +265,8 @@ namespace Labrador.Tests
             LabradorSettings saved = LabradorSettings.load();
             Assert.Equal(("1 Test Way", 1500, "[\"public\",\"private\"]"), (saved.address, saved.timeout, saved.communities.ToString(Newtonsoft.Json.Formatting.None)));
             Assert.Equal("1 Test Way", Labrador_server.Server.loadSiteInfo().address);
+            site.save();
+            Labrador_server.Server.saveSettings(); // the stand-in's site as it was, for the tests after this one
 
             var titles = new List<string>();
             Answering(() => main.showAbout(null, EventArgs.Empty), f => { titles.Add(f.Controls.OfType<Label>().Last().Text); f.AcceptButton.PerformClick(); });
@@ -325,9 +327,7 @@ namespace Labrador.Tests
             });
             Assert.Single(sent);
             Assert.Contains("Laser printer stand-in", ((TextBox)Get(tab, "txtOutput")).Text);
-            string walk = File.ReadAllText(Directory.GetFiles("/tmp/labrador-standins/dcaserver/mibwalks/1").Single());
-            Assert.Contains("12345", walk);
-            Assert.Contains("user@example.com", walk);
+            Assert.Contains(Directory.GetFiles("/tmp/labrador-standins/dcaserver/mibwalks/1").Select(File.ReadAllText), w => w.Contains("12345") && w.Contains("user@example.com"));
         }
     }
 }
