@@ -581,62 +581,21 @@ namespace Labrador_DCA {
 		}
 	}
 
-	public class frmFind : Form {
-		private ProgressBar pgBar;
-		private BackgroundWorker bw = new BackgroundWorker();
-
-		public frmFind() {
-			this.Text = "Finding Devices";
-			this.Size = new Size(290, 70);
-			this.StartPosition = FormStartPosition.CenterParent;
-			this.FormBorderStyle = FormBorderStyle.Fixed3D;
-			this.MaximizeBox = false;
-			this.MinimizeBox = false;
-
-			pgBar = new ProgressBar();
-			pgBar.Parent = this;
-			pgBar.Width = 260;
-			pgBar.Location = new Point(10, 10);
-			pgBar.Style = ProgressBarStyle.Continuous;
-
-			bw.WorkerSupportsCancellation = true;
-			bw.WorkerReportsProgress = true;
-			bw.DoWork += new DoWorkEventHandler(new Scanner().scan);
-			bw.ProgressChanged += new ProgressChangedEventHandler(this.bw_ProgressChanged);
-			bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.bw_RunWorkerCompleted);
-			bw.RunWorkerAsync();
-			this.FormClosing += new FormClosingEventHandler(this.closeWorker);
-		}
-
-		private void bw_ProgressChanged(object sender, ProgressChangedEventArgs e) {
-			pgBar.Value = e.ProgressPercentage;
-		}
-
-		private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
-			if (e.Cancelled == true) {
-				this.DialogResult = DialogResult.Cancel;
-			} else if (!(e.Error == null)) {
-				Console.WriteLine("Worker Error: " + e.Error.Message);
-				Console.WriteLine(e.Error.StackTrace);
-			} else {
-				this.DialogResult = DialogResult.OK;
-			}
-			this.Close();
-		}
-
-		private void closeWorker(object sender, FormClosingEventArgs evt) {
-			if (this.bw.WorkerSupportsCancellation) {
-				this.bw.CancelAsync();
-			}
-		}
+	// frmFind and frmUpdateScripts: a progress bar over a BackgroundWorker, like frmSendPrinters
+	public class frmFind : frmWork {
+		public frmFind() : base("Finding Devices", new Scanner().scan) { }
 	}
 
-	public class frmUpdateScripts : Form {
+	public class frmUpdateScripts : frmWork {
+		public frmUpdateScripts() : base("Updating Scripts", new ScriptUpdater().update) { }
+	}
+
+	public class frmWork : Form {
 		private ProgressBar pgBar;
 		private BackgroundWorker bw = new BackgroundWorker();
 
-		public frmUpdateScripts() {
-			this.Text = "Updating Scripts";
+		public frmWork(string title, DoWorkEventHandler work) {
+			this.Text = title;
 			this.Size = new Size(290, 70);
 			this.StartPosition = FormStartPosition.CenterParent;
 			this.FormBorderStyle = FormBorderStyle.Fixed3D;
@@ -651,7 +610,7 @@ namespace Labrador_DCA {
 
 			bw.WorkerSupportsCancellation = true;
 			bw.WorkerReportsProgress = true;
-			bw.DoWork += new DoWorkEventHandler(new ScriptUpdater().update);
+			bw.DoWork += work;
 			bw.ProgressChanged += new ProgressChangedEventHandler(this.bw_ProgressChanged);
 			bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.bw_RunWorkerCompleted);
 			bw.RunWorkerAsync();
