@@ -140,10 +140,13 @@ namespace Labrador_DCA {
 		private ProgressBar pgBar;
 		private BackgroundWorker bw = new BackgroundWorker();
 
-		public frmSendPrinters() {
+		public frmSendPrinters() : this("Sending Devices to Website", Server.sendPrinters) { }
+
+		// frmFind and frmUpdateScripts show their own work through this form.
+		protected frmSendPrinters(string title, DoWorkEventHandler work) {
 			ComponentResourceManager resources = new ComponentResourceManager(typeof(frmSendPrinters));
 			this.Icon = (Icon)resources.GetObject("$this.Icon");
-			this.Text = "Sending Devices to Website";
+			this.Text = title;
 			this.Size = new Size(290, 70);
 			this.StartPosition = FormStartPosition.CenterParent;
 			this.FormBorderStyle = FormBorderStyle.Fixed3D;
@@ -158,7 +161,7 @@ namespace Labrador_DCA {
 
 			bw.WorkerSupportsCancellation = true;
 			bw.WorkerReportsProgress = true;
-			bw.DoWork += new DoWorkEventHandler(Server.sendPrinters);
+			bw.DoWork += work;
 			bw.ProgressChanged += new ProgressChangedEventHandler(this.bw_ProgressChanged);
 			bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.bw_RunWorkerCompleted);
 			bw.RunWorkerAsync();
@@ -581,63 +584,12 @@ namespace Labrador_DCA {
 		}
 	}
 
-	// frmFind and frmUpdateScripts: a progress bar over a BackgroundWorker, like frmSendPrinters
-	public class frmFind : frmWork {
+	public class frmFind : frmSendPrinters {
 		public frmFind() : base("Finding Devices", new Scanner().scan) { }
 	}
 
-	public class frmUpdateScripts : frmWork {
+	public class frmUpdateScripts : frmSendPrinters {
 		public frmUpdateScripts() : base("Updating Scripts", new ScriptUpdater().update) { }
-	}
-
-	public class frmWork : Form {
-		private ProgressBar pgBar;
-		private BackgroundWorker bw = new BackgroundWorker();
-
-		public frmWork(string title, DoWorkEventHandler work) {
-			this.Text = title;
-			this.Size = new Size(290, 70);
-			this.StartPosition = FormStartPosition.CenterParent;
-			this.FormBorderStyle = FormBorderStyle.Fixed3D;
-			this.MaximizeBox = false;
-			this.MinimizeBox = false;
-
-			pgBar = new ProgressBar();
-			pgBar.Parent = this;
-			pgBar.Width = 260;
-			pgBar.Location = new Point(10, 10);
-			pgBar.Style = ProgressBarStyle.Continuous;
-
-			bw.WorkerSupportsCancellation = true;
-			bw.WorkerReportsProgress = true;
-			bw.DoWork += work;
-			bw.ProgressChanged += new ProgressChangedEventHandler(this.bw_ProgressChanged);
-			bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.bw_RunWorkerCompleted);
-			bw.RunWorkerAsync();
-			this.FormClosing += new FormClosingEventHandler(this.closeWorker);
-		}
-
-		private void bw_ProgressChanged(object sender, ProgressChangedEventArgs e) {
-			pgBar.Value = e.ProgressPercentage;
-		}
-
-		private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
-			if (e.Cancelled == true) {
-				this.DialogResult = DialogResult.Cancel;
-			} else if (!(e.Error == null)) {
-				Console.WriteLine("Worker Error: " + e.Error.Message);
-				Console.WriteLine(e.Error.StackTrace);
-			} else {
-				this.DialogResult = DialogResult.OK;
-			}
-			this.Close();
-		}
-
-		private void closeWorker(object sender, FormClosingEventArgs evt) {
-			if (this.bw.WorkerSupportsCancellation) {
-				this.bw.CancelAsync();
-			}
-		}
 	}
 
 	public class frmIgnoreIP : Form {
