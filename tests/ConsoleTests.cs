@@ -1,5 +1,6 @@
 // The console parts' jobs (issue 4) against the stand-ins: discovery (003), device scan (002),
 // MIB walk (004) and the script reader (006), each through the classes as its Main joins them.
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Labrador_device_scanner;
@@ -83,6 +84,27 @@ namespace Labrador.Tests
             Assert.Equal(67890, Saved(Mac2).mono);
             Assert.Equal(15230, Saved(ScoutMac).mono);
             Assert.Equal("scout-standin", Saved(ScoutMac).deviceName);
+        }
+
+        /// <summary>002's program as a user runs it, with a record that does not load and an event log
+        /// whose source it may not make: it still reads the other device and ends normally.</summary>
+        [Fact]
+        public void DeviceScannerMainSkipsABrokenRecordAndAnEventLogItCannotWrite()
+        {
+            TestEnv.Settings();
+            LabradorPrinter r = TestEnv.Printer();
+            r.macAddress = Mac1;
+            r.save();
+            File.WriteAllText(LabradorPrinter.printerDir + "/broken.json", "{");
+            var run = new ProcessStartInfo("mono", Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Labrador-device-scanner.exe")) { UseShellExecute = false };
+            run.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:/proc/labrador-eventlog";
+            using (Process p = Process.Start(run))
+            {
+                Assert.True(p.WaitForExit(120000));
+                Assert.Equal(0, p.ExitCode);
+            }
+            File.Delete(LabradorPrinter.printerDir + "/broken.json");
+            Assert.Equal("PRN-STANDIN-1", Saved(Mac1).deviceName);
         }
 
         [Fact]

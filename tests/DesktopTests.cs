@@ -161,6 +161,14 @@ namespace Labrador.Tests
             snmp.Close();
             LabradorPrinter saved = LabradorPrinter.load(LabradorPrinter.printerDir + "/" + file);
             Assert.Equal(("private", 3, "SHA"), (saved.community, saved.snmpVersion, saved.authProtocol));
+            saved.snmpVersion = 4; // no version in the list is selected: closing still saves, the version stays
+            saved.save();
+            snmp = new frmViewSNMP(file);
+            snmp.Show();
+            Type(snmp, "txtCommunity", "public");
+            snmp.Close();
+            saved = LabradorPrinter.load(LabradorPrinter.printerDir + "/" + file);
+            Assert.Equal(("public", 4), (saved.community, saved.snmpVersion));
 
             foreach (Form f in new Form[] { new frmViewMeters(file), new frmViewSupplies(saved) })
             {
@@ -258,12 +266,13 @@ namespace Labrador.Tests
 
             Type(main.configTab, "address", "1 Test Way");
             Type(main.configTab, "timeout", "1500");
+            Type(main.configTab, "port", "x"); // not a number: the saved port stays
             var add = new frmAddCommunity(main.configTab);
             Type(add, "input", "private");
             Click(add, "Add");
             Assert.Equal(new[] { "Are you sure that you want to save?", "Your settings have been saved on the server." }, Click(main, "Save"));
             LabradorSettings saved = LabradorSettings.load();
-            Assert.Equal(("1 Test Way", 1500, "[\"public\",\"private\"]"), (saved.address, saved.timeout, saved.communities.ToString(Newtonsoft.Json.Formatting.None)));
+            Assert.Equal(("1 Test Way", 1500, TestEnv.Port, "[\"public\",\"private\"]"), (saved.address, saved.timeout, saved.port, saved.communities.ToString(Newtonsoft.Json.Formatting.None)));
             Assert.Equal("1 Test Way", Labrador_server.Server.loadSiteInfo().address);
             site.save();
             Labrador_server.Server.saveSettings(); // the stand-in's site as it was, for the tests after this one

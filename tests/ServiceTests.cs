@@ -96,6 +96,7 @@ namespace Labrador.Tests
                 string log = string.Concat(Directory.GetFiles(Path.Combine(logDir, "LabUpdaterLog")).Select(File.ReadAllText));
                 Assert.Contains("UPDATER service RESTART didn't work ::", log); // no service manager under Mono
                 Assert.Contains("New update found", log);
+                Assert.Contains("ATTEMPTING TO START SERVICE", log); // the launch failed (Mono): LabService is started again
                 Assert.DoesNotContain("DCA is up-to-date", log);
 
                 // Nothing newer than VERSION: up-to-date.

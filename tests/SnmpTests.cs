@@ -54,6 +54,7 @@ namespace Labrador.Tests
 			p.privProtocol = "DES";
 			p.setPrivKey("labpriv-pass");
 			ReadsPrinter(p, s);
+			Assert.Empty(SNMPv3.getOIDRaw(p, "1.3.6.1.2.1.1.99.0")); // no such object: empty, as with v1 and v2
 			p.snmpUser = "labsha";
 			p.authProtocol = "SHA";
 			p.setAuthKey("labsha-pass");

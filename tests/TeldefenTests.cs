@@ -85,6 +85,7 @@ namespace Labrador.Tests
 			Assert.True(new labIP("127.0.1.0").CompareTo(System.Net.IPAddress.Parse("127.0.0.200")) > 0);
 			Assert.Equal(1, new labIP("127.0.0.1").CompareTo(DBNull.Value));
 			Assert.Throws<ArgumentException>(() => new labIP("127.0.0.1").CompareTo("127.0.0.1"));
+			Assert.Single(new[] { new labIP("127.0.0.1"), new labIP("127.0.0.1") }.Distinct()); // equal, so the same hash code
 			labIP ip = new labIP("127.20.30.40");
 			Assert.True(ip.containsOctetBeforeIndex(2, 20));
 			Assert.False(ip.containsOctetBeforeIndex(2, 30));

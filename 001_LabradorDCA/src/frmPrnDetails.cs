@@ -240,6 +240,7 @@ namespace Labrador_DCA {
         }
 
         private void deleteDevice(Object sender, EventArgs evt) {
+            FormClosing -= formClosing; // a changed type must not save the deleted device again
             printer.delete();
             int rowindex = parent.dvPrinters.Rows.GetFirstRow(DataGridViewElementStates.Selected);
             parent.dvPrinters.Rows.RemoveAt(rowindex);

@@ -287,9 +287,10 @@ namespace Labrador_DCA {
         private void saveSNMPSettings(Object sender, FormClosingEventArgs evt) {
             // copy in the values of the gui 
             printer.community = txtCommunity.Text;
-            Int32.TryParse(txtTimeout.Text, out printer.timeout);
+            int timeout; // a timeout that is not a number keeps the saved one
+            if (Int32.TryParse(txtTimeout.Text, out timeout)) printer.timeout = timeout;
             ComboBoxItem selSNMPVer = (ComboBoxItem) cbSNMPVersion.SelectedItem;
-            printer.snmpVersion = Int32.Parse(selSNMPVer.value);
+            if (selSNMPVer != null) printer.snmpVersion = Int32.Parse(selSNMPVer.value); // none selected: the saved version stays
             printer.snmpUser = txtUsername.Text;
             printer.authProtocol = (string) cbAuthProtocol.SelectedItem;
             printer.setAuthKey(txtAuthKey.Text);

@@ -246,6 +246,7 @@ namespace Labrador_DCA {
 			IPEndPoint ipep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), pPort);
 			Socket newsock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 			newsock.ReceiveTimeout = 1000; // no answer in time: SocketException, the red orb
+			try { // the socket is closed on every path, also when no answer comes
 
 			string welcome = "Hello, are you there?";
 			data = Encoding.ASCII.GetBytes(welcome);
@@ -271,7 +272,7 @@ namespace Labrador_DCA {
 				Console.WriteLine(stringData);
 			}
 			Console.WriteLine("Stopping client");
-			newsock.Close();
+			} finally { newsock.Close(); }
             running = false;
 		}
 
@@ -324,8 +325,9 @@ namespace Labrador_DCA {
 			settings.fax = fax.Text.Trim();
 			settings.communities = new JArray();
             foreach (var o in communities.Items) ((JContainer)settings.communities).Add(o);
-			settings.port = Int32.Parse(port.Text);
-			settings.timeout = Int32.Parse(timeout.Text);
+			int value; // a port or timeout that is not a number keeps the one saved before
+			if (Int32.TryParse(port.Text, out value)) settings.port = value;
+			if (Int32.TryParse(timeout.Text, out value)) settings.timeout = value;
 		}
 
         private void InitializeComponent() {

@@ -222,7 +222,8 @@ namespace Labrador_DCA
 			printer.port = settings.port;
 			printer.community = txtCommunity.Text;
 			printer.timeout = settings.timeout;			
-			Int32.TryParse(txtTimeout.Text, out printer.timeout);
+			int timeout; // a timeout that is not a number keeps the one from the settings
+			if (Int32.TryParse(txtTimeout.Text, out timeout)) printer.timeout = timeout;
 			
 			switch (cbVersion.SelectedIndex)
 				{

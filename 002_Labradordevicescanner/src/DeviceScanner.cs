@@ -79,14 +79,15 @@ namespace Labrador_device_scanner
 								}
 							}
 
-							if (prn.macAddress.Equals (macAddress)) {
+							if (prn != null && prn.macAddress.Equals (macAddress)) { // null: the record did not load
 								prn.save ();
 							}
 
 							// This decrement will cause it to wait until threads used is less than max thread
-							// once it already went over max thread.
-							Interlocked.Decrement(ref threadsUsed);
+							// once it already went over max thread. The event is set first: at zero the
+							// main thread disposes it.
 							resetEvent.Set();
+							Interlocked.Decrement(ref threadsUsed);
 						})).Start ();
 					}
 
@@ -166,8 +167,8 @@ namespace Labrador_device_scanner
 							supply_capacities[i] = "0";
 						}
 
-						if (supply_types[i].Equals(string.Empty)
-							|| supply_types[i] == null
+						if (supply_types[i] == null
+							|| supply_types[i].Equals(string.Empty)
 							|| supply_types[i].Equals("Null", StringComparison.OrdinalIgnoreCase)
 							|| supply_types[i].Equals("EndOfMibview", StringComparison.OrdinalIgnoreCase)
 							|| supply_types[i].Equals("NoSuchObject", StringComparison.OrdinalIgnoreCase)

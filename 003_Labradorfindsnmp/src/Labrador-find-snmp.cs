@@ -122,8 +122,8 @@ namespace Labrador_find_snmp
 					                LabLogger.logMessage("Exception thrown scanning :: " + ip + " :: " + e.Message);
 					            }
 					            
+					            resetEvent.Set(); // before the count falls: at zero the main thread disposes the event
 					            Interlocked.Decrement(ref threadsUsed);
-					            resetEvent.Set();
 					        }).Start();
 					    }
 

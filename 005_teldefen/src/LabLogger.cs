@@ -1,7 +1,8 @@
 /*
  * Writes agent messages to a dedicated Windows event log, creating the event source and log on
  * first use. The log is capped at 1 MB, and the oldest entries are overwritten when it is full.
- * Setup runs lazily and only once, because initialized is set even when setup throws.
+ * Setup runs lazily and only once, because initialized is set even when setup throws; when it
+ * throws before the log is opened (no rights to check or create the source), messages are dropped.
  */
 using System;
 using System.Diagnostics;
@@ -56,7 +57,7 @@ namespace teldefen
             {
                 LabLogger.init();
             }
-            LabLogger.EventLog.WriteEntry(msg, type);
+            LabLogger.EventLog?.WriteEntry(msg, type);
         }
     }
 }

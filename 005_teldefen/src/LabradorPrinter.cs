@@ -86,8 +86,9 @@ namespace teldefen
         public bool manuAdded;
         /// <summary>
         /// Gives save one recovery attempt; save sets it to false before recursing, which stops the
-        /// recursion after one extra try.
+        /// recursion after one extra try, and back to true after it. Not kept in the file.
         /// </summary>
+        [JsonIgnore]
         public bool retry = true;
 
         /// <summary>
@@ -220,7 +221,7 @@ namespace teldefen
         /// On a failed write, the error is logged and then one retry is made. If no file exists,
         /// the write is simply repeated. If a file does exist, it is deleted first so a partly
         /// written or stale record can't linger. In both cases retry is set to false first, so at
-        /// most one extra attempt is made.
+        /// most one extra attempt is made; a later save gets its own.
         /// </summary>
         public void save()
         {
@@ -251,6 +252,7 @@ namespace teldefen
                     this.delete();
                     this.save();
                 }
+                retry = true;
             }
         }
 
@@ -267,7 +269,7 @@ namespace teldefen
 
                 using (StreamWriter sWriter = new StreamWriter(printerDir + "/" + macAddress + ".json"))
                 {
-                    // Includes every public field and property, among them debug and retry.
+                    // Includes every public field and property, among them debug, but not retry.
                     JObject json = JObject.FromObject(this);
 
                     sWriter.Write(json.ToString());

@@ -96,7 +96,7 @@ namespace teldefen
 
 
             Variable varb = response.Pdu().Variables[0];
-            if (varb.Data == null )
+            if (varb.Data == null || varb.Data.ToString().Equals("NoSuchObject"))
             {
                 return new byte[0];
             }

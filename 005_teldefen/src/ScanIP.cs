@@ -110,8 +110,8 @@ namespace teldefen
                             new Thread(() =>
                             {
                                 scanIP(ip);
+                                resetEvent.Set(); // before the count falls, so the event is not yet disposed
                                 Interlocked.Decrement(ref threadsUsed);
-                                resetEvent.Set();
                             }).Start();
 
                             // With two local addresses, counts is 5000. For j=1 and i=127 of 254,
@@ -182,19 +182,22 @@ namespace teldefen
                                 IPRange ipRange = new IPRange(start, end);
                                 Console.WriteLine(ipRange);
 
-                                bool unique = true;
-                                foreach (IPRange range in foundRanges)
+                                lock (foundRanges) // other probe threads add to it at the same time
                                 {
-                                    if (range.intersects(ipRange))
+                                    bool unique = true;
+                                    foreach (IPRange range in foundRanges)
                                     {
-                                        unique = false;
-                                        break;
+                                        if (range.intersects(ipRange))
+                                        {
+                                            unique = false;
+                                            break;
+                                        }
                                     }
-                                }
 
-                                if (unique)
-                                {
-                                    foundRanges.Add(ipRange);
+                                    if (unique)
+                                    {
+                                        foundRanges.Add(ipRange);
+                                    }
                                 }
                             }
                             

@@ -47,7 +47,7 @@ namespace teldefen
                 Console.WriteLine("NET STREAMING SCOUT AFTER :: " + Tlip.ToString());
                 XmlDocument xmlDoc2 = new XmlDocument();
                 xmlDoc2.XmlResolver = null;
-                ns.ReadTimeout = 20;
+                ns.ReadTimeout = prn.timeout;
                 xmlDoc2.Load(ns);
                 Console.WriteLine("DOC LOAD NETSTREAM SCOUT AFTER :: " + Tlip.ToString());
                 prn.description = getElementValue(xmlDoc2, "model");
@@ -69,7 +69,7 @@ namespace teldefen
 
                 if (monoP == 0 && colorP == 0)
                 {
-                    int.TryParse(((XmlElement)xmlDoc2.GetElementsByTagName("count").Item(0)).InnerText, out prn.mono);
+                    int.TryParse(getElementValue(xmlDoc2, "count"), out prn.mono);
                 }
 
                 prn.deviceLocation = getElementValue(xmlDoc2, "location");

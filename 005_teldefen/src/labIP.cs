@@ -98,13 +98,13 @@ namespace teldefen
         }
 
         /// <summary>
-        /// Accepts a labIP or a plain IPAddress, and ranks any labIP above DBNull. Any other type
-        /// throws ArgumentException. Octets are compared from first to last, so the first one that
+        /// Accepts a labIP or a plain IPAddress, and ranks any labIP above null and DBNull. Any other
+        /// type throws ArgumentException. Octets are compared from first to last, so the first one that
         /// differs decides.
         /// </summary>
         public int CompareTo(object obj)
         {
-            if(obj.GetType().Equals(typeof(System.DBNull))) { return 1; }
+            if(obj == null || obj.GetType().Equals(typeof(System.DBNull))) { return 1; }
             labIP other = obj as labIP;
             if (other == null)
             {
@@ -137,16 +137,16 @@ namespace teldefen
 
         /// <summary>
         /// Equal when every octet matches, and an IPAddress with the same octets also counts as
-        /// equal.
+        /// equal; anything else is not equal.
         /// </summary>
         public override bool Equals(object obj)
         {
-            return this.CompareTo(obj) == 0;
+            return (obj is labIP || obj is System.Net.IPAddress) && this.CompareTo(obj) == 0;
         }
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return ip == null ? 0 : ip.GetHashCode();
         }
     }
 }

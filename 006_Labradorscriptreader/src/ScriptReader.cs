@@ -283,6 +283,9 @@ namespace Labrador_script_reader
 					break;
 				case "devSerial":
 					if (cmdPrts.Length == 2) {
+						if (vars [cmdPrts [1]] == null) {
+							return;
+						}
 						prn.serial = (string)vars [cmdPrts [1]];
 						if (prn.serial.Equals ("Null")) {
 							prn.serial = "";
@@ -363,7 +366,7 @@ namespace Labrador_script_reader
 			string baseOID = ".1.3.6.1.4.1.1602.1.11.1.3.1.4";
 			string[] curOID = labrador_snmp.getNext (prn, baseOID);
 
-			while (curOID [0].StartsWith (baseOID)) {
+			while (curOID.Length > 0 && curOID [0].StartsWith (baseOID)) { // empty: no answer
 				int startLastMeter = curOID [0].LastIndexOf ('.');
 				if (startLastMeter != -1) {
 					startLastMeter++;

@@ -78,14 +78,16 @@ namespace Updater
                 if (!Directory.Exists(@"c:\temp"))
                 {
                     Directory.CreateDirectory(@"c:\temp");
-                    localName = @"c:\temp\" + fileName;
                 }
+                localName = @"c:\temp\" + fileName;
             }
             if (dca.autoUpdate && (bool)obj["update"])
             {
                 labUpdaterLog.WriteEntry("New update found");
-                WebClient wc = new WebClient();
-                wc.DownloadFile(updateUrl, localName);
+                using (WebClient wc = new WebClient())
+                {
+                    wc.DownloadFile(updateUrl, localName);
+                }
                 ProcessStartInfo procInfo = new ProcessStartInfo();
                 procInfo.FileName = localName;
                 procInfo.Arguments = "/VERYSILENT /SUPPRESSMSGBOXES";
@@ -104,6 +106,7 @@ namespace Updater
                 {
                     labUpdaterLog.WriteEntry("OOPS... something happened");
                     labUpdaterLog.WriteEntry("Problem in Updater OnTimer :" + e.Message, EventLogEntryType.Error);
+                    adminService("START", 0); // the update did not start: LabService runs again
                 }
 
                 if (!_timer.Enabled)
