@@ -25,14 +25,14 @@ namespace teldefen
             //using UTF8 encoding but could use ASCII if needed.
             byte[] initVectorBytes = Encoding.UTF8.GetBytes(initVector);
             byte[] plainTextBytes = Encoding.UTF8.GetBytes(plainText);
-            PasswordDeriveBytes bytesptd = new PasswordDeriveBytes(passPhrase, null);
-            byte[] KeyBytes = bytesptd.GetBytes(keysize / 8);
-            RijndaelManaged srm = new RijndaelManaged();
-            srm.Mode = CipherMode.CBC;
-            ICryptoTransform z = srm.CreateEncryptor(KeyBytes, initVectorBytes);
+            PasswordDeriveBytes password = new PasswordDeriveBytes(passPhrase, null);
+            byte[] KeyBytes = password.GetBytes(keysize / 8);
+            RijndaelManaged rijndael = new RijndaelManaged();
+            rijndael.Mode = CipherMode.CBC;
+            ICryptoTransform encryptor = rijndael.CreateEncryptor(KeyBytes, initVectorBytes);
 
             MemoryStream ms = new MemoryStream();
-            CryptoStream cs = new CryptoStream(ms, z, CryptoStreamMode.Write);
+            CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write);
 
             cs.Write(plainTextBytes, 0, plainTextBytes.Length);
             // Writes the final padded block: output is rounded up to a multiple of 16, so a 5-byte
@@ -49,14 +49,14 @@ namespace teldefen
         {
             byte[] initVectorBytes = Encoding.ASCII.GetBytes(initVector);
             byte[] cipherTextBytes = Convert.FromBase64String(cipherText);
-            PasswordDeriveBytes bytesptd = new PasswordDeriveBytes(passPhrase, null);
-            byte[] KeyBytes = bytesptd.GetBytes(keysize / 8);
-            RijndaelManaged srm = new RijndaelManaged();
-            srm.Mode = CipherMode.CBC;
-            ICryptoTransform z = srm.CreateDecryptor(KeyBytes, initVectorBytes);
+            PasswordDeriveBytes password = new PasswordDeriveBytes(passPhrase, null);
+            byte[] KeyBytes = password.GetBytes(keysize / 8);
+            RijndaelManaged rijndael = new RijndaelManaged();
+            rijndael.Mode = CipherMode.CBC;
+            ICryptoTransform decryptor = rijndael.CreateDecryptor(KeyBytes, initVectorBytes);
             //we need to alloc a memory stream for our encrypted data
             MemoryStream ms = new MemoryStream(cipherTextBytes);
-            CryptoStream cs = new CryptoStream(ms, z, CryptoStreamMode.Read);
+            CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read);
 
             // The plaintext is never longer than the ciphertext, so this buffer is large enough;
             // DecryptedCount then trims it to the bytes actually produced.

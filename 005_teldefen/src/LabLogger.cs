@@ -12,7 +12,7 @@ namespace teldefen
     public class LabLogger
     {
         private static bool initialized = false;
-        private static EventLog EventLog;
+        private static EventLog eventLog;
         private static void init()
         {
             try
@@ -27,12 +27,12 @@ namespace teldefen
                     EventLog.CreateEventSource(source, log);
                 }
 
-                EventLog = new EventLog(log);
-                EventLog.Source = source;
+                eventLog = new EventLog(log);
+                eventLog.Source = source;
                 // OverwriteAsNeeded with 0 days lets any entry be discarded as soon as space is
                 // needed.
-                EventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
-                EventLog.MaximumKilobytes = 1024; //Maximum 1MB in log
+                eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
+                eventLog.MaximumKilobytes = 1024; //Maximum 1MB in log
 
             }
             catch (Exception ex)
@@ -57,7 +57,7 @@ namespace teldefen
             {
                 LabLogger.init();
             }
-            LabLogger.EventLog?.WriteEntry(msg, type);
+            LabLogger.eventLog?.WriteEntry(msg, type);
         }
     }
 }

@@ -103,9 +103,9 @@ namespace teldefen
                 System.IO.Directory.CreateDirectory(printerDir);
             }
 
-            LabradorSettings LabradorSettings = LabradorSettings.load();
-            this.port = LabradorSettings.port;
-            this.timeout = LabradorSettings.timeout;
+            LabradorSettings settings = LabradorSettings.load();
+            this.port = settings.port;
+            this.timeout = settings.timeout;
         }
 
         public void setAuthKey(string password)
@@ -200,7 +200,7 @@ namespace teldefen
 
                     // Six bytes always join to a non-empty string, so the loop ends at the first
                     // 6-byte address.
-                    if (!string.IsNullOrEmpty(this.macAddress.ToString()))
+                    if (!string.IsNullOrEmpty(this.macAddress))
                     {
                         break;
                     }
@@ -355,27 +355,27 @@ namespace teldefen
             } else if ( supplies.Count > 0 )
             {
                 
-                foreach (JObject tonerFull in supplies)
+                foreach (JObject supply in supplies)
                 {
-                    if (tonerFull["label"].ToString().Equals(label))
+                    if (supply["label"].ToString().Equals(label))
                     {
-                        tonerFull["type"] = type;
-                        tonerFull["class"] = sup_class;
-                        tonerFull["capacity"] = capacity;
-                        tonerFull["level"] = level;
-                        //Toner Full Already Exists
+                        supply["type"] = type;
+                        supply["class"] = sup_class;
+                        supply["capacity"] = capacity;
+                        supply["level"] = level;
+                        // Supply already exists
                         return;
                     }
                 }
             }
-            JObject jToner = new JObject();
-            jToner["label"] = label;
-            jToner["type"] = type;
-            jToner["class"] = sup_class;
-            jToner["capacity"] = capacity;
-            jToner["level"] = level;
+            JObject jSupply = new JObject();
+            jSupply["label"] = label;
+            jSupply["type"] = type;
+            jSupply["class"] = sup_class;
+            jSupply["capacity"] = capacity;
+            jSupply["level"] = level;
 
-            this.supplies.Add(jToner);
+            this.supplies.Add(jSupply);
         }
 
         /// <summary>

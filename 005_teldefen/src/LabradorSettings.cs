@@ -195,8 +195,8 @@ namespace teldefen
                     {
                         using (JsonReader jReader = new JsonTextReader(sReader))
                         {
-                            JsonSerializer srializer = new JsonSerializer();
-                            settings = srializer.Deserialize<LabradorSettings>(jReader);
+                            JsonSerializer serializer = new JsonSerializer();
+                            settings = serializer.Deserialize<LabradorSettings>(jReader);
                         }
                     }
                 }

@@ -44,14 +44,12 @@ namespace teldefen
             IList<Variable> result = new List<Variable>();            
             Messenger.BulkWalk(VersionCode.V2, new IPEndPoint(IPAddress.Parse(prn.ipAddress), prn.port), new OctetString(prn.community), new ObjectIdentifier(oid), result, prn.timeout, 10, WalkMode.WithinSubtree,null, null);
 
-            #region CurrentWay
             List<string> res = new List<String>();
             foreach (Variable v in result)
             {
                 res.Add(v.Data.ToString());
             }
             return res.ToArray();
-            #endregion
         }
 
 

@@ -13,17 +13,17 @@ namespace teldefen
 
         public ScoutReader(ref LabradorPrinter prn)
         {
-            labIP Tlip = new labIP(prn.ipAddress);
+            labIP address = new labIP(prn.ipAddress);
 
-            if (Tlip.ip == null)
+            if (address.ip == null)
             {
                 return;
             }
-            IPEndPoint ipep = new IPEndPoint(Tlip.ip, prn.port);
+            IPEndPoint ipep = new IPEndPoint(address.ip, prn.port);
             Socket sock = new Socket(ipep.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             try
             {
-                IAsyncResult ar = sock.BeginConnect(Tlip.ip, prn.port, null, null);
+                IAsyncResult ar = sock.BeginConnect(address.ip, prn.port, null, null);
                 // Wait up to the printer's timeout
                 ar.AsyncWaitHandle.WaitOne(prn.timeout, true);
                 if (sock.Connected)
@@ -44,23 +44,23 @@ namespace teldefen
                 string querySent = "Labrador Data Collection Agent Scout Request <EOF>";
                 byte[] bytesToSend = System.Text.UTF8Encoding.UTF8.GetBytes(querySent);
                 ns.Write(bytesToSend, 0, bytesToSend.Length);
-                Console.WriteLine("NET STREAMING SCOUT AFTER :: " + Tlip.ToString());
-                XmlDocument xmlDoc2 = new XmlDocument();
-                xmlDoc2.XmlResolver = null;
+                Console.WriteLine("NET STREAMING SCOUT AFTER :: " + address.ToString());
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.XmlResolver = null;
                 ns.ReadTimeout = prn.timeout;
-                xmlDoc2.Load(ns);
-                Console.WriteLine("DOC LOAD NETSTREAM SCOUT AFTER :: " + Tlip.ToString());
-                prn.description = getElementValue(xmlDoc2, "model");
+                xmlDoc.Load(ns);
+                Console.WriteLine("DOC LOAD NETSTREAM SCOUT AFTER :: " + address.ToString());
+                prn.description = getElementValue(xmlDoc, "model");
 
                 int monoP = 0;
-                int.TryParse(getElementValue(xmlDoc2, "monocount"), out monoP);
+                int.TryParse(getElementValue(xmlDoc, "monocount"), out monoP);
                 if (monoP != 0)
                 {
                     prn.mono = monoP;
                 }
 
                 int colorP = 0;
-                int.TryParse(getElementValue(xmlDoc2, "colorcount"), out colorP);
+                int.TryParse(getElementValue(xmlDoc, "colorcount"), out colorP);
                 if (colorP != 0)
                 {
                     prn.color = colorP;
@@ -69,15 +69,15 @@ namespace teldefen
 
                 if (monoP == 0 && colorP == 0)
                 {
-                    int.TryParse(getElementValue(xmlDoc2, "count"), out prn.mono);
+                    int.TryParse(getElementValue(xmlDoc, "count"), out prn.mono);
                 }
 
-                prn.deviceLocation = getElementValue(xmlDoc2, "location");
-                prn.serial = getElementValue(xmlDoc2, "serial");
-                prn.deviceName = getElementValue(xmlDoc2, "name");
+                prn.deviceLocation = getElementValue(xmlDoc, "location");
+                prn.serial = getElementValue(xmlDoc, "serial");
+                prn.deviceName = getElementValue(xmlDoc, "name");
                 prn.deviceType = "printer";
                 prn.scantime = DateTime.Now.ToString("G");
-                prn.macAddress = getElementValue(xmlDoc2, "macaddress");
+                prn.macAddress = getElementValue(xmlDoc, "macaddress");
                 if (prn.macAddress.Equals(""))
                 {
                     prn.macAddress = "scout_" + prn.serial;
@@ -87,12 +87,12 @@ namespace teldefen
 
                     using (var xw = XmlWriter.Create(stringWriter))
                     {
-                        xmlDoc2.WriteTo(xw);
+                        xmlDoc.WriteTo(xw);
                         xw.Flush();
                         prn.debug = stringWriter.GetStringBuilder().ToString();
                     }
                 }
-                Console.WriteLine("SocketShutdown STARTING :: " + Tlip.ToString());
+                Console.WriteLine("SocketShutdown STARTING :: " + address.ToString());
                 sock.Shutdown(SocketShutdown.Both);
                 sock.Close();
 
