@@ -75,7 +75,7 @@ namespace Labrador_device_scanner
 										getNumColors (ref prn);
 									}
 								} else {
-									LabLogger.logMessage ("Failed to read device at: " + prn.ipAddress.ToString(), EventLogEntryType.Warning);
+									LabLogger.logMessage ("Failed to read device at: " + prn.ipAddress, EventLogEntryType.Warning);
 								}
 							}
 
@@ -127,9 +127,9 @@ namespace Labrador_device_scanner
 				supply_types = labrador_snmp.walk (prn, "1.3.6.1.2.1.43.11.1.1.6.1");
 			}
 
-			string[] suppply_descriptions = labrador_snmp.walk (prn, "1.3.6.1.2.1.43.11.1.1.8.1");
-			if (suppply_descriptions.Length < 1) {
-				suppply_descriptions = labrador_snmp.walk (prn, "1.3.6.1.2.1.43.11.1.1.8.1");
+			string[] supply_descriptions = labrador_snmp.walk (prn, "1.3.6.1.2.1.43.11.1.1.8.1");
+			if (supply_descriptions.Length < 1) {
+				supply_descriptions = labrador_snmp.walk (prn, "1.3.6.1.2.1.43.11.1.1.8.1");
 			}
 
 			string[] supply_capacities = labrador_snmp.walk (prn, "1.3.6.1.2.1.43.11.1.1.9.1");
@@ -156,10 +156,10 @@ namespace Labrador_device_scanner
 							Array.Resize(ref supply_ids, supply_ids.Length + 1);
 							supply_ids[i] = "0";
 						}
-						if(suppply_descriptions.Length <= i)
+						if(supply_descriptions.Length <= i)
 						{
-							Array.Resize(ref suppply_descriptions, suppply_descriptions.Length + 1);
-							suppply_descriptions[i] = "0";
+							Array.Resize(ref supply_descriptions, supply_descriptions.Length + 1);
+							supply_descriptions[i] = "0";
 						}
 						if(supply_capacities.Length <= i)
 						{
@@ -182,7 +182,7 @@ namespace Labrador_device_scanner
 
 						// We'll add whatever data we have here regardless.
 						prn.addSupplies(supply_types[i], supply_ids[i],
-										supply_indexes[i], suppply_descriptions[i], supply_capacities[i]);
+										supply_indexes[i], supply_descriptions[i], supply_capacities[i]);
 					} catch (Exception) {
 						LabLogger.logMessage("Failed to retrieve supply: " + supply_types[i]);
 						retVal = false;
@@ -201,37 +201,37 @@ namespace Labrador_device_scanner
 				readSuppliesInfo (ref prn);
 			}
 
-			string i = labrador_snmp.getOID (prn, "1.3.6.1.2.1.25.3.5.1.1.1");
-			Int32.TryParse (i, out prn.status);
+			string status = labrador_snmp.getOID (prn, "1.3.6.1.2.1.25.3.5.1.1.1");
+			Int32.TryParse (status, out prn.status);
 
-			byte[] retval = labrador_snmp.getOIDRaw (prn, "1.3.6.1.2.1.25.3.5.1.2.1");
-			long compval = 0;
-			if (retval.Length > 0) {
-				compval += retval [0];
-				compval *= (int)(Math.Pow (2, 8));
-				if (retval.Length > 1)
+			byte[] errorBytes = labrador_snmp.getOIDRaw (prn, "1.3.6.1.2.1.25.3.5.1.2.1");
+			long errorState = 0;
+			if (errorBytes.Length > 0) {
+				errorState += errorBytes [0];
+				errorState *= (int)(Math.Pow (2, 8));
+				if (errorBytes.Length > 1)
 				{
-					compval += retval [1];
+					errorState += errorBytes [1];
 				}
 			}
-			prn.errorStatus = compval.ToString ("X");
+			prn.errorStatus = errorState.ToString ("X");
 
-            string s = labrador_snmp.getOID(prn, "1.3.6.1.2.1.43.16.5.1.2.1.1");
-            if (s.Equals("Null", StringComparison.OrdinalIgnoreCase)
-                    || s.Equals("NoSuchInstance", StringComparison.OrdinalIgnoreCase)
-                    || s.Equals("NoSuchObject", StringComparison.OrdinalIgnoreCase)) {
-                s = "";
+            string consoleDisplay = labrador_snmp.getOID(prn, "1.3.6.1.2.1.43.16.5.1.2.1.1");
+            if (consoleDisplay.Equals("Null", StringComparison.OrdinalIgnoreCase)
+                    || consoleDisplay.Equals("NoSuchInstance", StringComparison.OrdinalIgnoreCase)
+                    || consoleDisplay.Equals("NoSuchObject", StringComparison.OrdinalIgnoreCase)) {
+                consoleDisplay = "";
             }
 
-            prn.consoleDisplay = s;
+            prn.consoleDisplay = consoleDisplay;
 
-			string n = labrador_snmp.getOID (prn, "1.3.6.1.2.1.1.5.0");
-			if (n.Equals ("Null", StringComparison.OrdinalIgnoreCase)
-				|| n.Equals ("NoSuchInstance", StringComparison.OrdinalIgnoreCase)
-				|| n.Equals ("NoSuchObject", StringComparison.OrdinalIgnoreCase)) {
-				n = "";
+			string deviceName = labrador_snmp.getOID (prn, "1.3.6.1.2.1.1.5.0");
+			if (deviceName.Equals ("Null", StringComparison.OrdinalIgnoreCase)
+				|| deviceName.Equals ("NoSuchInstance", StringComparison.OrdinalIgnoreCase)
+				|| deviceName.Equals ("NoSuchObject", StringComparison.OrdinalIgnoreCase)) {
+				deviceName = "";
 			}
-			prn.deviceName = n;
+			prn.deviceName = deviceName;
 			prn.scantime = DateTime.Now.ToString ("G");
 
 			string printHRMIBSearch = ".1.3.6.1.2.1.43";
