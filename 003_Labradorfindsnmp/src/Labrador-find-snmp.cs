@@ -35,9 +35,9 @@ namespace Labrador_find_snmp
 	    public Scanner() {
 	    }
 
-	    public Scanner(labIP ip, LabradorSettings ls) {
+	    public Scanner(labIP ip, LabradorSettings settings) {
 	    	_ip = ip;
-	    	settings = ls;
+	    	this.settings = settings;
 	    }
 
 		public void scan(object sender, DoWorkEventArgs evt) {
@@ -150,9 +150,9 @@ namespace Labrador_find_snmp
 			List<IPRange> list = new List<IPRange>();
 
 			foreach(JToken token in settings.IPRanges) {
-				JObject job = (JObject)token;
+				JObject range = (JObject)token;
 
-				list.Add(new IPRange(job["start"].ToString(), job["end"].ToString()));
+				list.Add(new IPRange(range["start"].ToString(), range["end"].ToString()));
 			}
 
 			list.Sort();
@@ -161,21 +161,21 @@ namespace Labrador_find_snmp
 		}
 
 		private LabradorPrinter scanIP(labIP ip, int version) {
-			LabradorPrinter drone = new LabradorPrinter();
+			LabradorPrinter printer = new LabradorPrinter();
 
 			if(!settings.ignoreIPs.Select(c => IPAddress.Parse((string)c)).Contains(ip.ip)) {
 				OctetString[] macs = new OctetString[0];
 
-				drone.snmpVersion = version;
-				drone.port = settings.port;
-				drone.timeout = settings.timeout;
+				printer.snmpVersion = version;
+				printer.port = settings.port;
+				printer.timeout = settings.timeout;
 
-				foreach(JToken _community in settings.communities) {
-				    drone.community = _community.ToString();
+				foreach(JToken community in settings.communities) {
+				    printer.community = community.ToString();
 				    
-				    drone.ipAddress = ip.ToString();
+				    printer.ipAddress = ip.ToString();
 
-				    macs = labrador_snmp.walkRaw(drone, "1.3.6.1.2.1.2.2.1.6");
+				    macs = labrador_snmp.walkRaw(printer, "1.3.6.1.2.1.2.2.1.6");
 
 				    if(macs.Length != 0) {
 				        break;
@@ -184,12 +184,12 @@ namespace Labrador_find_snmp
 
 				string macString = null;
 				if(macs.Length != 0) {
-				    foreach (OctetString OctetString in macs) {
-				        if (OctetString.GetRaw().Length != 6) {
+				    foreach (OctetString mac in macs) {
+				        if (mac.GetRaw().Length != 6) {
 				            continue;
 				        }
 
-				        PhysicalAddress physicalAddress = OctetString.ToPhysicalAddress();
+				        PhysicalAddress physicalAddress = mac.ToPhysicalAddress();
 				        macString = String.Join(":", physicalAddress.GetAddressBytes().Select(z => z.ToString("X2")).ToArray());
 				        break;
 				    }
@@ -197,16 +197,16 @@ namespace Labrador_find_snmp
 
 				if(macString != null && !macString.Equals(string.Empty)) {
 				    if(!macString.EndsWith(":00:00")) {
-				        drone.macAddress = macString;
+				        printer.macAddress = macString;
 
-				        if (drone.exists()) {
+				        if (printer.exists()) {
 				            if(debug) {
-				                Console.WriteLine("Dupilicate found, deleting :: " + drone.macAddress + " " + ip);
+				                Console.WriteLine("Dupilicate found, deleting :: " + printer.macAddress + " " + ip);
 				            }
-				            drone.delete();
+				            printer.delete();
 				        }
 
-				        drone.save();
+				        printer.save();
 				    }   
 				}
 
@@ -218,7 +218,7 @@ namespace Labrador_find_snmp
 				}
 			}
 
-			return drone;
+			return printer;
 		}
 	}
 }
