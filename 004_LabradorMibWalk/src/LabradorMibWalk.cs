@@ -26,7 +26,7 @@ namespace Labrador_MibWalk
 
 	public class LabradorMibWalk {
 		/// <summary>
-		/// Pretty printer handle
+		/// The device being walked
 		/// </summary>
 		private LabradorPrinter prn;
 		/// <summary>
@@ -66,23 +66,23 @@ namespace Labrador_MibWalk
 				}
 
 				// make up to 4 attempts
-				string[] temp = new string[0];
+				string[] response = new string[0];
 				for(int i = 0; i < 4; i++ ){
 					// get the snmp oid
-					temp = labrador_snmp.getNext(prn, next_oid);
+					response = labrador_snmp.getNext(prn, next_oid);
 
-					if(temp.Length == 2)
+					if(response.Length == 2)
 						break;
 				}
 
 				// if we don't have 2 items out, then error out
-				if(temp.Length != 2)
+				if(response.Length != 2)
 					return;
 
-				string j = String.Join(": ", temp);
+				string line = String.Join(": ", response);
 
-				next_oid = temp[0];
-				value = temp[1].Trim();
+				next_oid = response[0];
+				value = response[1].Trim();
 
 				// check the value
 				if( !( ! value.Equals("EndOfMibView", StringComparison.OrdinalIgnoreCase 	) &&
@@ -97,7 +97,7 @@ namespace Labrador_MibWalk
 					item_num = 0;
 				}
 				// add the results into our list
-				results.Add(j);
+				results.Add(line);
 
 				if(worker != null)
 					worker.ReportProgress(0);
