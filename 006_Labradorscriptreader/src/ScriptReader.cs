@@ -162,9 +162,9 @@ namespace Labrador_script_reader
 					if (cmdPrts.Length == 4) {
 						prn.Debug ("vars[" + cmdPrts [1] + "] = vars[" + cmdPrts [2] + "] * " + cmdPrts [3]);
 						int varNum = 0;
-						double intNum = 1;
-						if (Int32.TryParse (vars [cmdPrts [2]].ToString (), out varNum) && Double.TryParse (cmdPrts [3], out intNum)) {
-							vars [cmdPrts [1]] = (int)(Math.Round (varNum * intNum));
+						double factor = 1;
+						if (Int32.TryParse (vars [cmdPrts [2]].ToString (), out varNum) && Double.TryParse (cmdPrts [3], out factor)) {
+							vars [cmdPrts [1]] = (int)(Math.Round (varNum * factor));
 							prn.Debug ("vars[" + cmdPrts [1] + "] = " + vars [cmdPrts [1]]);
 						}
 					} else {
@@ -326,9 +326,9 @@ namespace Labrador_script_reader
 					break;
 				case "addMeter":
 					if (cmdPrts.Length >= 3) {
-						string tCmd = String.Join (" ", cmdPrts, 2, cmdPrts.Length - 2);
-						int value = prn.getMeterValue (tCmd);
-						prn.Debug ("add " + tCmd + " to " + cmdPrts [1]);
+						string meterLabel = String.Join (" ", cmdPrts, 2, cmdPrts.Length - 2);
+						int value = prn.getMeterValue (meterLabel);
+						prn.Debug ("add " + meterLabel + " to " + cmdPrts [1]);
 						vars [cmdPrts [1]] = (int)vars [cmdPrts [1]] + value;
 						prn.Debug (cmdPrts [1] + " = " + vars [cmdPrts [1]]);
 					} else {
