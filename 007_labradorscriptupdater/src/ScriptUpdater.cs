@@ -22,37 +22,37 @@ namespace labrador_script_updater {
 			
 			WebClient client = new WebClient ();
 			string list;
-			string[] a_list;
+			string[] scripts;
 			try {
 				list = client.DownloadString (settings.server + "labrador/mibScripts2/list.php");
 				list = list.Trim ();
-				a_list = list.Split ('\n');
+				scripts = list.Split ('\n');
 			} catch (Exception) {
 				teldefen.LabLogger.logMessage ("Failed to download the list of MibScripts", System.Diagnostics.EventLogEntryType.Error);
 				return;
 			}
 			int i = 0;
-			foreach (string m in a_list) {
-				currentScript = m;
+			foreach (string script in scripts) {
+				currentScript = script;
 				if (worker != null && worker.CancellationPending) {
 					evt.Cancel = true;
 					break;
 				}
-				if (!m.Trim ().Equals ("")) {
+				if (!script.Trim ().Equals ("")) {
 					try {
-						string target = Path.GetFullPath (Path.Combine (dir, m));
+						string target = Path.GetFullPath (Path.Combine (dir, script));
 						if (target.StartsWith (baseDir, StringComparison.Ordinal))
-							client.DownloadFile (settings.server + "labrador/mibScripts2/" + m, target);
+							client.DownloadFile (settings.server + "labrador/mibScripts2/" + script, target);
 						else
-							teldefen.LabLogger.logMessage ("Skipped the MibScript:[" + m + "], its path lies outside " + baseDir, System.Diagnostics.EventLogEntryType.Error);
+							teldefen.LabLogger.logMessage ("Skipped the MibScript:[" + script + "], its path lies outside " + baseDir, System.Diagnostics.EventLogEntryType.Error);
 					} catch (Exception e) {
-						teldefen.LabLogger.logMessage ("Failed to download the MibScript:[" + settings.server + "labrador/mibScripts2/" + m + "]\n" + e.Message + "\n" + e.GetType () + "\n" + e.StackTrace, System.Diagnostics.EventLogEntryType.Error);
+						teldefen.LabLogger.logMessage ("Failed to download the MibScript:[" + settings.server + "labrador/mibScripts2/" + script + "]\n" + e.Message + "\n" + e.GetType () + "\n" + e.StackTrace, System.Diagnostics.EventLogEntryType.Error);
 					}
 				}
 				i++;
-				int per = i * 100 / a_list.Length;
+				int progress = i * 100 / scripts.Length;
 				if (worker != null)
-					worker.ReportProgress (per);				
+					worker.ReportProgress (progress);				
 			}
 		}
 	}
