@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.IO;
 using System.ServiceProcess;
 using System.Timers;
 using System.Collections;
@@ -85,19 +84,19 @@ namespace LabService
                     labServiceLog.WriteEntry("Loaded Labrador Settings");
 
                     bool ran = false;
-                    bool td = false;
+                    bool scanToday = false;
                     if (ls.enabledailyscan)
                     {   //Scheduling Discovery Scan
 
                         if (ls.cleanPrinters)
                         {
-                            td = true;
+                            scanToday = true;
                             ran = true;
                         }
 
-                        if (ls.dailyscandays.ToLower().Equals("every day") | td)
+                        if (ls.dailyscandays.ToLower().Equals("every day") | scanToday)
                         { //If scan is enabled - everyday setting
-                            td = true;
+                            scanToday = true;
                         }
                         else
                         { //Select certain days
@@ -131,22 +130,22 @@ namespace LabService
                             {
                                 diff = today.DayOfWeek - DayOfWeek.Saturday;
                             }
-                            if (diff == 0) { td = true; }
+                            if (diff == 0) { scanToday = true; }
                         }
 
-                        if (td)
+                        if (scanToday)
                         { //Do discovery scan
 
                             labServiceLog.WriteEntry("Discovery scan scheduled for today.");
                             //http://stackoverflow.com/questions/4497202/c-sharp-how-to-check-if-the-current-time-is-past-a-specified-time-for-todays-d
-                            DateTime schdt = DateTime.ParseExact(ls.dailyscantime, "h:mm tt", CultureInfo.InvariantCulture);
+                            DateTime scheduledTime = DateTime.ParseExact(ls.dailyscantime, "h:mm tt", CultureInfo.InvariantCulture);
 
                             if (ls.lastDiscoveryScan.Equals(""))
                             {
                                 ls.lastDiscoveryScan = DateTime.Parse("01,01,01");
                             }
 
-                            if ((ls.lastDiscoveryScan.CompareTo(schdt) < 0 && DateTime.Now.CompareTo(schdt) > 0) | ran)
+                            if ((ls.lastDiscoveryScan.CompareTo(scheduledTime) < 0 && DateTime.Now.CompareTo(scheduledTime) > 0) | ran)
                             {
                                 //If the time is after the scheduled time, and the last scan time was before the scheduled time
                                 //Or we are reseting printers.
@@ -159,10 +158,10 @@ namespace LabService
                                     //Scan for IPs
                                     labServiceLog.WriteEntry("Scanning for IP ranges.");
 
-                                    ArrayList exint = new ArrayList();
+                                    ArrayList knownRanges = new ArrayList();
                                     foreach (JObject ipr in ls.IPRanges)
                                     {
-                                        exint.Add(new IPRange(ipr["start"].ToString(), ipr["end"].ToString()));
+                                        knownRanges.Add(new IPRange(ipr["start"].ToString(), ipr["end"].ToString()));
                                     }
 
 
@@ -172,21 +171,21 @@ namespace LabService
                                     //Add found, filter ones that match right now
                                     foreach (IPRange ipr in ScanIP.foundRanges)
                                     {
-                                        bool ext = false;
-                                        foreach (IPRange ipr2 in exint)
+                                        bool known = false;
+                                        foreach (IPRange knownRange in knownRanges)
                                         {
-                                            if (ipr.intersects(ipr2))
+                                            if (ipr.intersects(knownRange))
                                             {
-                                                ext = true;
+                                                known = true;
                                                 break;
                                             }
                                         }
-                                        if (!ext)
+                                        if (!known)
                                         {
-                                            JObject nipr = new JObject();
-                                            nipr["start"] = ipr.start.ToString();
-                                            nipr["end"] = ipr.end.ToString();
-                                            ls.IPRanges.Add(nipr);
+                                            JObject newRange = new JObject();
+                                            newRange["start"] = ipr.start.ToString();
+                                            newRange["end"] = ipr.end.ToString();
+                                            ls.IPRanges.Add(newRange);
                                         }
                                     }
                                 }
@@ -196,8 +195,8 @@ namespace LabService
                                 Labrador_server.Server.saveSettings();
 
                                 labServiceLog.WriteEntry("Running Discovery Scan");
-                                Labrador_find_snmp.Scanner scn = new Labrador_find_snmp.Scanner();
-                                scn.scan(null, null);
+                                Labrador_find_snmp.Scanner scanner = new Labrador_find_snmp.Scanner();
+                                scanner.scan(null, null);
                                 labServiceLog.WriteEntry("Discovery Scan Completed");
                                 ran = true;
                                 ls.lastDiscoveryScan = DateTime.Now;
@@ -206,21 +205,21 @@ namespace LabService
                     }
 
                     //Just in case, we should always initially scan
-                    DateTime schd = ls.lastscantime.AddMinutes(ls.scanInterval);
+                    DateTime nextScan = ls.lastscantime.AddMinutes(ls.scanInterval);
 
-                    if (schd.CompareTo(DateTime.Now) < 0 | ran)
+                    if (nextScan.CompareTo(DateTime.Now) < 0 | ran)
                     { //Scheduled time is before now
 
                         labServiceLog.WriteEntry("Scanning Devices");
                         //Let's do a script update
                         labServiceLog.WriteEntry("Updating Labrador Scripts");
-                        labrador_script_updater.ScriptUpdater scu = new labrador_script_updater.ScriptUpdater();
-                        scu.update(null, null);
+                        labrador_script_updater.ScriptUpdater scriptUpdater = new labrador_script_updater.ScriptUpdater();
+                        scriptUpdater.update(null, null);
                         labServiceLog.WriteEntry("Labrador Scripts Updated");
 
                         labServiceLog.WriteEntry("Device Scan Started");
-                        Labrador_device_scanner.DeviceScanner esc = new Labrador_device_scanner.DeviceScanner();
-                        esc.scanPrinters(null, null);
+                        Labrador_device_scanner.DeviceScanner deviceScanner = new Labrador_device_scanner.DeviceScanner();
+                        deviceScanner.scanPrinters(null, null);
                         labServiceLog.WriteEntry("Device Scan Finished");
 
                         labServiceLog.WriteEntry("Sending device information");
@@ -233,7 +232,7 @@ namespace LabService
                     }
                     else
                     {
-                        labServiceLog.WriteEntry("Next Scan :: " + schd.ToString());
+                        labServiceLog.WriteEntry("Next Scan :: " + nextScan.ToString());
                     }
 
                     ls.save();
