@@ -41,15 +41,15 @@ namespace Updater
             base.OnAfterInstall(savedState);
             try
             {
-                using (ServiceController crtlr = new ServiceController("Updater"))
+                using (ServiceController updaterController = new ServiceController("Updater"))
                 {
-                    if ((crtlr.Status == ServiceControllerStatus.Stopped) ||
-                        (crtlr.Status == ServiceControllerStatus.Paused))
+                    if ((updaterController.Status == ServiceControllerStatus.Stopped) ||
+                        (updaterController.Status == ServiceControllerStatus.Paused))
                     {
                         // Start the service if the current status is stopped.
-                        crtlr.Start();
-                        crtlr.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 0, 40));
-                        crtlr.Close();
+                        updaterController.Start();
+                        updaterController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 0, 40));
+                        updaterController.Close();
                     }
 
                 }
@@ -65,14 +65,14 @@ namespace Updater
             base.OnBeforeUninstall(savedState);
             try
             {
-                using (ServiceController crtlr = new ServiceController("Updater"))
+                using (ServiceController updaterController = new ServiceController("Updater"))
                 {
-                    if ((crtlr.Status == ServiceControllerStatus.Running) ||
-                        (crtlr.Status == ServiceControllerStatus.Paused))
+                    if ((updaterController.Status == ServiceControllerStatus.Running) ||
+                        (updaterController.Status == ServiceControllerStatus.Paused))
                     {
-                        crtlr.Stop();
-                        crtlr.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 0, 40));
-                        crtlr.Close();
+                        updaterController.Stop();
+                        updaterController.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 0, 40));
+                        updaterController.Close();
                     }
                 }
             }

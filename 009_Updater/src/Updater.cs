@@ -49,7 +49,7 @@ namespace Updater
         protected void OnTimer(object sender, System.Timers.ElapsedEventArgs args)
         {
             int service = 0;
-            LabradorSettings dca = LabradorSettings.load();
+            LabradorSettings settings = LabradorSettings.load();
 
             labUpdaterLog.WriteEntry("Checking for update");
             
@@ -67,12 +67,12 @@ namespace Updater
             
 
             //check on mandated DCA updates
-            Newtonsoft.Json.Linq.JObject obj = Server.checkServerForUpdates();
-            string updateUrl = obj["updateUrl"].ToString();
-            string fileName = System.IO.Path.GetFileName(obj["fileName"].ToString());
-            string temp = System.IO.Path.GetTempPath();
-            string localName = temp+fileName;
-            if (!Directory.Exists(temp))
+            Newtonsoft.Json.Linq.JObject updateInfo = Server.checkServerForUpdates();
+            string updateUrl = updateInfo["updateUrl"].ToString();
+            string fileName = System.IO.Path.GetFileName(updateInfo["fileName"].ToString());
+            string tempDir = System.IO.Path.GetTempPath();
+            string localName = tempDir+fileName;
+            if (!Directory.Exists(tempDir))
             {
                 labUpdaterLog.WriteEntry("Temp directory doesn't exsist");
                 if (!Directory.Exists(@"c:\temp"))
@@ -81,7 +81,7 @@ namespace Updater
                 }
                 localName = @"c:\temp\" + fileName;
             }
-            if (dca.autoUpdate && (bool)obj["update"])
+            if (settings.autoUpdate && (bool)updateInfo["update"])
             {
                 labUpdaterLog.WriteEntry("New update found");
                 using (WebClient wc = new WebClient())
@@ -99,7 +99,7 @@ namespace Updater
                     adminService("STOP",0);
                     _timer.Stop();
                     labUpdaterLog.WriteEntry("Launching update....");
-                    Process proc = System.Diagnostics.Process.Start(procInfo);
+                    System.Diagnostics.Process.Start(procInfo);
                     _timer.Interval = 1200000; // the timer is set to check every 20 minutes for updates 
                 }
                 catch (Exception e)
@@ -130,28 +130,28 @@ namespace Updater
                         labUpdaterLog.WriteEntry("ATTEMPTING TO RESTART SERVICE :: " );
                         try
                         {
-                            using (ServiceController crtlr = new ServiceController("LabService"))
+                            using (ServiceController labServiceController = new ServiceController("LabService"))
                             {
-                                if ((crtlr.Status == ServiceControllerStatus.Running) ||
-                                    (crtlr.Status == ServiceControllerStatus.Paused) ||
-                                    (crtlr.Status == ServiceControllerStatus.PausePending) ||
-                                    (crtlr.Status == ServiceControllerStatus.StartPending) ||
-                                    (crtlr.Status == ServiceControllerStatus.StopPending))
+                                if ((labServiceController.Status == ServiceControllerStatus.Running) ||
+                                    (labServiceController.Status == ServiceControllerStatus.Paused) ||
+                                    (labServiceController.Status == ServiceControllerStatus.PausePending) ||
+                                    (labServiceController.Status == ServiceControllerStatus.StartPending) ||
+                                    (labServiceController.Status == ServiceControllerStatus.StopPending))
                                 {
-                                    crtlr.Stop();
-                                    crtlr.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 0, 60));
+                                    labServiceController.Stop();
+                                    labServiceController.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 0, 60));
                                 }
-                                if ((crtlr.Status == ServiceControllerStatus.Stopped) ||
-                                    (crtlr.Status == ServiceControllerStatus.Paused) ||
-                                    (crtlr.Status == ServiceControllerStatus.PausePending) ||
-                                    (crtlr.Status == ServiceControllerStatus.StartPending) ||
-                                    (crtlr.Status == ServiceControllerStatus.StopPending))
+                                if ((labServiceController.Status == ServiceControllerStatus.Stopped) ||
+                                    (labServiceController.Status == ServiceControllerStatus.Paused) ||
+                                    (labServiceController.Status == ServiceControllerStatus.PausePending) ||
+                                    (labServiceController.Status == ServiceControllerStatus.StartPending) ||
+                                    (labServiceController.Status == ServiceControllerStatus.StopPending))
                                 {
-                                    crtlr.Start();
-                                    crtlr.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 0, 60));
+                                    labServiceController.Start();
+                                    labServiceController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 0, 60));
                                 }
 
-                                crtlr.Close();
+                                labServiceController.Close();
                             }
                         }
                         catch (Exception e)
@@ -165,15 +165,15 @@ namespace Updater
                         labUpdaterLog.WriteEntry("ATTEMPTING TO START SERVICE :: ");
                         try
                         {
-                            using (ServiceController crtlr = new ServiceController("LabService"))
+                            using (ServiceController labServiceController = new ServiceController("LabService"))
                             {
-                                if ((crtlr.Status == ServiceControllerStatus.Stopped) ||
-                                    (crtlr.Status == ServiceControllerStatus.Paused))
+                                if ((labServiceController.Status == ServiceControllerStatus.Stopped) ||
+                                    (labServiceController.Status == ServiceControllerStatus.Paused))
                                 {
                                     // Start the service if the current status is stopped.
-                                    crtlr.Start();
-                                    crtlr.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 0, 60));
-                                    crtlr.Close();
+                                    labServiceController.Start();
+                                    labServiceController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 0, 60));
+                                    labServiceController.Close();
                                 }
                             }
                         }
@@ -186,14 +186,14 @@ namespace Updater
                         labUpdaterLog.WriteEntry("STOPPING SERVICE :: ");
                         try
                         {
-                            using (ServiceController crtlr = new ServiceController("LabService"))
+                            using (ServiceController labServiceController = new ServiceController("LabService"))
                             {
-                                if ((crtlr.Status == ServiceControllerStatus.Running) ||
-                                    (crtlr.Status == ServiceControllerStatus.Paused))
+                                if ((labServiceController.Status == ServiceControllerStatus.Running) ||
+                                    (labServiceController.Status == ServiceControllerStatus.Paused))
                                 {
-                                    crtlr.Stop();
-                                    crtlr.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 0, 60));
-                                    crtlr.Close();
+                                    labServiceController.Stop();
+                                    labServiceController.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 0, 60));
+                                    labServiceController.Close();
                                 }
                             }
                         }
