@@ -53,8 +53,8 @@ namespace Labrador_DCA {
 			ranges.AddRange(config.IPRanges.Items);
 			foreach (IPRange range in ScanIP.foundRanges) {
 				bool inRange = false;
-				foreach (IPRange offRange in ranges)
-					if (offRange.intersects(range))
+				foreach (IPRange knownRange in ranges)
+					if (knownRange.intersects(range))
 						inRange = true;
 				if (!inRange) ranges.Add(range);
 			}
@@ -424,9 +424,9 @@ namespace Labrador_DCA {
 				Console.WriteLine("result length: " + val.GetRaw().Length);
 				if (val.GetRaw().Length == 6)
 				{
-					System.Net.NetworkInformation.PhysicalAddress add = val.ToPhysicalAddress();
-					Console.WriteLine(add);
-					mac = String.Join(":", add.GetAddressBytes().Select(z => z.ToString("X2")).ToArray());
+					System.Net.NetworkInformation.PhysicalAddress physicalAddress = val.ToPhysicalAddress();
+					Console.WriteLine(physicalAddress);
+					mac = String.Join(":", physicalAddress.GetAddressBytes().Select(z => z.ToString("X2")).ToArray());
 					break;
 				}
 			}

@@ -51,13 +51,13 @@ namespace Labrador_DCA
             btnSave.Location = new Point(255, 397);
             btnSave.Click += new EventHandler(butPush);
 
-            Button save = new Button();
-            save.Font = new System.Drawing.Font("Segoe UI", 9f);
-            save.Text = "Save && Exit";
-            save.Parent = this;
-            save.Width = 150;
-            save.Location = new Point(485, 397);
-            save.Click += new EventHandler(butPush);
+            Button btnSaveAndExit = new Button();
+            btnSaveAndExit.Font = new System.Drawing.Font("Segoe UI", 9f);
+            btnSaveAndExit.Text = "Save && Exit";
+            btnSaveAndExit.Parent = this;
+            btnSaveAndExit.Width = 150;
+            btnSaveAndExit.Location = new Point(485, 397);
+            btnSaveAndExit.Click += new EventHandler(butPush);
 
             CenterToScreen();
         }
@@ -100,8 +100,8 @@ namespace Labrador_DCA
             discoveryTab = new tabDiscoveryScan(settings, this);
             tabControl.TabPages.Add(discoveryTab);
 
-            var tabMibTest = new tabMibWalk(settings);
-            tabControl.TabPages.Add(tabMibTest);
+            var mibWalkTab = new tabMibWalk(settings);
+            tabControl.TabPages.Add(mibWalkTab);
         }
 
         private void addMenuStrip()
@@ -329,7 +329,7 @@ namespace Labrador_DCA
                 {
                     //we had a webexception while logging in.
                     teldefen.LabLogger.logMessage("Failed to connect to server", EventLogEntryType.Error);
-                    DialogResult res3 = MessageBox.Show("Failed to connect to server. Check the Proxy Settings :: " + ex.Message + " ::", "Important Note", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+                    MessageBox.Show("Failed to connect to server. Check the Proxy Settings :: " + ex.Message + " ::", "Important Note", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
                 }
             }
 
@@ -343,18 +343,18 @@ namespace Labrador_DCA
                 {
                     if (loginFrm.ShowDialog() == DialogResult.OK)
                     {
-                        using (frmLabradorDCA wizform = new frmLabradorDCA())
+                        using (frmLabradorDCA mainForm = new frmLabradorDCA())
                         {
-                            Application.Run(wizform);
+                            Application.Run(mainForm);
                         }
                     }
                 }
             }
             else //we are logged in. open app
             {
-                using (frmLabradorDCA wizform = new frmLabradorDCA())
+                using (frmLabradorDCA mainForm = new frmLabradorDCA())
                 {
-                    Application.Run(wizform);
+                    Application.Run(mainForm);
                 }
             }
 

@@ -220,21 +220,21 @@ namespace Labrador_DCA {
 
         private void viewMeters(Object sender, EventArgs evt) {
             using (frmViewMeters frm = new frmViewMeters(printer)) {
-                DialogResult res = frm.ShowDialog(this);
+                frm.ShowDialog(this);
 
             }
         }
 
         private void viewSupplies(Object sender, EventArgs evt) {
             using (frmViewSupplies frm = new frmViewSupplies(printer)) {
-                DialogResult res = frm.ShowDialog(this);
+                frm.ShowDialog(this);
 
             }
         }
 
         private void viewSNMP(Object sender, EventArgs evt) {
             using (frmViewSNMP frm = new frmViewSNMP(printer)) {
-                DialogResult res = frm.ShowDialog(this);
+                frm.ShowDialog(this);
 
             }
         }

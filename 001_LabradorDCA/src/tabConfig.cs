@@ -220,8 +220,6 @@ namespace Labrador_DCA {
                 Int32 portnum;
                 if (Int32.TryParse(port.Text, out portnum)) {
                     try {
-                        BackgroundWorker worker = null;
-                        if (sender != null) worker = sender as BackgroundWorker;
                         LabLogger.logMessage("Testing UDP start", EventLogEntryType.Information);
                         udpSrv(portnum);
                         udpClient(portnum);
@@ -252,7 +250,7 @@ namespace Labrador_DCA {
 			data = Encoding.ASCII.GetBytes(welcome);
 			newsock.SendTo(data, data.Length, SocketFlags.None, ipep);
 			IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-			EndPoint Remote = (EndPoint)(sender);
+			EndPoint Remote = sender;
 
 			data = new byte[1024];
 			int recv = newsock.ReceiveFrom(data, ref Remote);
@@ -289,7 +287,7 @@ namespace Labrador_DCA {
             Console.WriteLine("Waiting for a client...");
 
             IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-            EndPoint Remote = (EndPoint)(sender);
+            EndPoint Remote = sender;
             new Thread(() => { try { // echoes on its own thread, so udpClient can run; ends when nothing comes in time
 
             recv = newsock.ReceiveFrom(data, ref Remote);

@@ -94,13 +94,13 @@ namespace Labrador_DCA
 
             //List of known IP ranges
             IPRanges = new ListBox();
-            List<IPRange> tmp_ranges = new List<IPRange>();
+            List<IPRange> ranges = new List<IPRange>();
             foreach (JObject o in settings.IPRanges)
             {
-                tmp_ranges.Add(new IPRange(o["start"].ToString(), o["end"].ToString()));
+                ranges.Add(new IPRange(o["start"].ToString(), o["end"].ToString()));
             }
-            tmp_ranges.Sort();
-            IPRanges.Items.AddRange(tmp_ranges.ToArray());
+            ranges.Sort();
+            IPRanges.Items.AddRange(ranges.ToArray());
             IPRanges.Height = 90;
             IPRanges.Width = 235;
             IPRanges.Parent = this;
@@ -108,13 +108,13 @@ namespace Labrador_DCA
 
             //List of ignored ip addresses
             IgnoreIPs = new ListBox();
-            List<labIP> tmp_ips = new List<labIP>();
+            List<labIP> ips = new List<labIP>();
             foreach (JToken o in settings.ignoreIPs)
             {
-                tmp_ips.Add(new labIP(o.ToString()));
+                ips.Add(new labIP(o.ToString()));
             }
-            tmp_ips.Sort();
-            IgnoreIPs.Items.AddRange(tmp_ips.ToArray());
+            ips.Sort();
+            IgnoreIPs.Items.AddRange(ips.ToArray());
             IgnoreIPs.Height = 90;
             IgnoreIPs.Width = 235;
             IgnoreIPs.Parent = this;
@@ -261,7 +261,7 @@ namespace Labrador_DCA
                         File.Delete(f);
                     }catch(Exception e)
                     {
-                        LabLogger.logMessage("Failed to delete bad file :::: " + f.ToString() + " :: " + e.Message);
+                        LabLogger.logMessage("Failed to delete bad file :::: " + f + " :: " + e.Message);
                     }
                 }
             }
@@ -381,16 +381,16 @@ namespace Labrador_DCA
         private void startScan(object sender, EventArgs evt)
         {
             parent.saveSettings();
-            bool doReport = false;
+            bool cancelled = false;
             using (frmFind frm = new frmFind())
             {
                 if (frm.ShowDialog(this) == DialogResult.Cancel)
-                    doReport = true;
+                    cancelled = true;
             }
 
             loadPrinters();
 
-            if (doReport)
+            if (cancelled)
                 return;
             //Make sure all the scripts are updated!
             using (frmUpdateScripts frm = new frmUpdateScripts())
@@ -417,16 +417,16 @@ namespace Labrador_DCA
             settings.IPRanges.Clear();
             foreach (IPRange range in IPRanges.Items)
             {
-                JObject Obj = new JObject();
-                Obj["start"] = ((object)range.start).ToString();
-                Obj["end"] = ((object)range.end).ToString();
-                settings.IPRanges.Add(Obj);
+                JObject jRange = new JObject();
+                jRange["start"] = range.start.ToString();
+                jRange["end"] = range.end.ToString();
+                settings.IPRanges.Add(jRange);
             }
 
             settings.ignoreIPs.Clear();
-            foreach (labIP IP in IgnoreIPs.Items)
+            foreach (labIP ip in IgnoreIPs.Items)
             {
-                settings.ignoreIPs.Add(((object)IP).ToString());
+                settings.ignoreIPs.Add(ip.ToString());
             }
         }
         

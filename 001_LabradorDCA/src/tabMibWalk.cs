@@ -268,7 +268,7 @@ namespace Labrador_DCA
 			string output = "";
 			while (walk_index < walker.results.Count)
 				{
-				output += (string)walker.results[walk_index++] + "\r\n";
+				output += walker.results[walk_index++] + "\r\n";
 				}
 			if (output != "") txtOutput.AppendText(output);
 			}
@@ -286,17 +286,17 @@ namespace Labrador_DCA
         }
 			else
 				{	
-				using(frmSendMibWalk mib = new frmSendMibWalk())
+				using(frmSendMibWalk sendForm = new frmSendMibWalk())
 					{
-					if(mib.ShowDialog(this) == DialogResult.OK)
+					if(sendForm.ShowDialog(this) == DialogResult.OK)
 						{
 						LabradorSettings settings = LabradorSettings.load();
 						JObject mibWalk = new JObject();
-						mibWalk["email"] = mib.txtEmail.Text;
-						mibWalk["mono"] = mib.txtMono.Text;
-						mibWalk["color"] = mib.txtColor.Text;
-						mibWalk["scan"] = mib.txtScan.Text;
-						mibWalk["reason"] = mib.txtReason.Text;
+						mibWalk["email"] = sendForm.txtEmail.Text;
+						mibWalk["mono"] = sendForm.txtMono.Text;
+						mibWalk["color"] = sendForm.txtColor.Text;
+						mibWalk["scan"] = sendForm.txtScan.Text;
+						mibWalk["reason"] = sendForm.txtReason.Text;
 						mibWalk["siteid"] = settings.siteid;
 						mibWalk["data"] = new JArray();
 						foreach(string result in walker.results)
