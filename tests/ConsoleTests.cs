@@ -1,5 +1,5 @@
-// The console parts' jobs (issue 4) against the stand-ins: discovery (003), device scan (002),
-// MIB walk (004) and the script reader (006), each through the classes as its Main joins them.
+// The console parts' jobs (issue 4) against the stand-ins: discovery (Labrador_find_snmp), device scan
+// (Labrador_device_scanner), MIB walk (Labrador_MibWalk) and the script reader (Labrador_script_reader), each through the classes as its Main joins them.
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -86,7 +86,7 @@ namespace Labrador.Tests
             Assert.Equal("scout-standin", Saved(ScoutMac).deviceName);
         }
 
-        /// <summary>002's program as a user runs it, with a record that does not load and an event log
+        /// <summary>The device scanner's program as a user runs it, with a record that does not load and an event log
         /// whose source it may not make: it still reads the other device and ends normally.</summary>
         [Fact]
         public void DeviceScannerMainSkipsABrokenRecordAndAnEventLogItCannotWrite()

@@ -1,4 +1,4 @@
-// The desktop program (001) driven as a user drives it, under xvfb-run: forms made, boxes filled, buttons clicked.
+// The desktop program (Labrador_DCA) driven as a user drives it, under xvfb-run: forms made, boxes filled, buttons clicked.
 using System;
 using System.Collections.Generic;
 using System.IO;
