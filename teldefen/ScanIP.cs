@@ -52,7 +52,7 @@ namespace teldefen
 
             // The share of 10000 given to each local address; this needs at least one local IPv4
             // address.
-            int counts = 10000 / localAddresses.Count;
+            int addressShare = 10000 / localAddresses.Count;
 
             foundRanges = new ArrayList();
             for (int j = 0; j < localAddresses.Count; j++)
@@ -114,11 +114,11 @@ namespace teldefen
                                 Interlocked.Decrement(ref threadsUsed);
                             }).Start();
 
-                            // With two local addresses, counts is 5000. For j=1 and i=127 of 254,
+                            // With two local addresses, addressShare is 5000. For j=1 and i=127 of 254,
                             // localProgress is 50, and progress is 50 + 50*5000/10000 = 75.
                             localProgress = (i * 100) / ips.Length;
                             progress = (j * 100) / localAddresses.Count;
-                            progress = progress + ((localProgress * counts) / 10000);
+                            progress = progress + ((localProgress * addressShare) / 10000);
 
                             if(worker != null)
                             {
