@@ -72,10 +72,10 @@ namespace Labrador_find_snmp
 					        }
 							
 							int progPercent = (index * 100) / ips.Length;
-							int rangePerRange = 10000 / (settings.IPRanges.Count);
+							int rangeShare = 10000 / (settings.IPRanges.Count);
 
 							totalProgress = (currentRangeIndex * 100) / settings.IPRanges.Count;
-							totalProgress += ((progPercent * rangePerRange) / 10000);
+							totalProgress += ((progPercent * rangeShare) / 10000);
 
 							if(worker != null)
 								worker.ReportProgress(progPercent);
