@@ -15,7 +15,7 @@ using labrador_script_updater;
 
 namespace Labrador_DCA {
 	public class frmFindIPRanges : Form {
-		public tabDiscoveryScan config;
+		public tabDiscoveryScan discoveryTab;
 		private BackgroundWorker bw = new BackgroundWorker();
 		private ProgressBar pgBar = new ProgressBar();
 
@@ -50,7 +50,7 @@ namespace Labrador_DCA {
 
 		private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
 			ArrayList ranges = new ArrayList();
-			ranges.AddRange(config.IPRanges.Items);
+			ranges.AddRange(discoveryTab.IPRanges.Items);
 			foreach (IPRange range in ScanIP.foundRanges) {
 				bool inRange = false;
 				foreach (IPRange knownRange in ranges)
@@ -59,9 +59,9 @@ namespace Labrador_DCA {
 				if (!inRange) ranges.Add(range);
 			}
 			ranges.Sort();
-			config.IPRanges.Items.Clear();
-			config.IPRanges.Items.AddRange(ranges.ToArray());
-			config.Refresh();
+			discoveryTab.IPRanges.Items.Clear();
+			discoveryTab.IPRanges.Items.AddRange(ranges.ToArray());
+			discoveryTab.Refresh();
 			if (e.Cancelled == true) {
 				this.DialogResult = DialogResult.Cancel;
 			} else if (!(e.Error == null)) {
@@ -593,7 +593,7 @@ namespace Labrador_DCA {
 	}
 
 	public class frmIgnoreIP : Form {
-		public tabDiscoveryScan config;
+		public tabDiscoveryScan discoveryTab;
 		private TextBox input;
 
 		public frmIgnoreIP() {
@@ -624,19 +624,19 @@ namespace Labrador_DCA {
 				MessageBox.Show("Invalid IP Address");
 				return;
 			}
-			if (!config.IgnoreIPs.Items.Contains(ip)) {
-				System.Collections.Generic.List<labIP> ips = config.IgnoreIPs.Items.Cast<labIP>().ToList();
+			if (!discoveryTab.IgnoreIPs.Items.Contains(ip)) {
+				System.Collections.Generic.List<labIP> ips = discoveryTab.IgnoreIPs.Items.Cast<labIP>().ToList();
 				ips.Add(ip);
 				ips.Sort();
-				config.IgnoreIPs.Items.Clear();
-				config.IgnoreIPs.Items.AddRange(ips.ToArray());
+				discoveryTab.IgnoreIPs.Items.Clear();
+				discoveryTab.IgnoreIPs.Items.AddRange(ips.ToArray());
 			}
 			this.Close();
 		}
 	}
 
 	public class frmAddIPRange : Form {
-		public tabDiscoveryScan config;
+		public tabDiscoveryScan discoveryTab;
 		private TextBox txtStart;
 		private TextBox txtEnd;
 
@@ -689,12 +689,12 @@ namespace Labrador_DCA {
 				return;
 			}
 			IPRange range = new IPRange(start, end);
-			System.Collections.Generic.List<IPRange> ranges = config.IPRanges.Items.Cast<IPRange>().ToList();
+			System.Collections.Generic.List<IPRange> ranges = discoveryTab.IPRanges.Items.Cast<IPRange>().ToList();
 			if (!ranges.Exists(r => r.CompareTo(range) == 0)) {
 				ranges.Add(range);
 				ranges.Sort();
-				config.IPRanges.Items.Clear();
-				config.IPRanges.Items.AddRange(ranges.ToArray());
+				discoveryTab.IPRanges.Items.Clear();
+				discoveryTab.IPRanges.Items.AddRange(ranges.ToArray());
 			}
 			this.Close();
 		}

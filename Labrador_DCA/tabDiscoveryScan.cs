@@ -199,7 +199,7 @@ namespace Labrador_DCA
         {
             using (frmFindIPRanges frm = new frmFindIPRanges())
             {
-                frm.config = this;
+                frm.discoveryTab = this;
                 frm.ShowDialog(this);
             }
         }
@@ -452,7 +452,7 @@ namespace Labrador_DCA
         {
             using (frmIgnoreIP frm = new frmIgnoreIP())
             {
-                frm.config = this;
+                frm.discoveryTab = this;
                 frm.ShowDialog(this);
             }
         }
@@ -461,7 +461,7 @@ namespace Labrador_DCA
         {
             using (frmAddIPRange frm = new frmAddIPRange())
             {
-                frm.config = this;
+                frm.discoveryTab = this;
                 frm.ShowDialog(this);
             }
         }

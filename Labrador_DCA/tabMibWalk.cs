@@ -425,12 +425,12 @@ namespace Labrador_DCA
 				MessageBox.Show("Please enter an email address.");
 			else
 				{
-				int test=-1;
-				if(Int32.TryParse(txtMono.Text, out test) == false || test < 0)
+				int count=-1;
+				if(Int32.TryParse(txtMono.Text, out count) == false || count < 0)
 					MessageBox.Show("Mono must be an integer greater than or equal to zero");
-				else if(Int32.TryParse(txtColor.Text, out test) == false || test < 0)
+				else if(Int32.TryParse(txtColor.Text, out count) == false || count < 0)
 					MessageBox.Show("Color must be an integer greater than or equal to zero");
-				else if(Int32.TryParse(txtScan.Text, out test) == false || test < 0)
+				else if(Int32.TryParse(txtScan.Text, out count) == false || count < 0)
 					MessageBox.Show("Scan must be an integer greater than or equal to zero");
 				else if(txtReason.Text.Trim().Equals(""))
 					MessageBox.Show("Please enter the reason for this Mib Walk.");

@@ -80,18 +80,18 @@ namespace Labrador.Tests
         {
             LabradorSettings s = TestEnv.Settings();
             var tab = new tabDiscoveryScan(s, null);
-            var range = new frmAddIPRange { config = tab };
+            var range = new frmAddIPRange { discoveryTab = tab };
             Type(range, "txtStart", "127.0.0.1");
             Type(range, "txtEnd", "127.0.0.1");
             Assert.Empty(Click(range, "Add"));
             foreach (string bad in new[] { "127.0.0.x", "" })
             {
-                range = new frmAddIPRange { config = tab };
+                range = new frmAddIPRange { discoveryTab = tab };
                 Type(range, "txtStart", "127.0.0.1");
                 Type(range, "txtEnd", bad);
                 Assert.Equal(new[] { "Invalid IP Address" }, Click(range, "Add"));
             }
-            range = new frmAddIPRange { config = tab };
+            range = new frmAddIPRange { discoveryTab = tab };
             Type(range, "txtStart", "127.0.0.1");
             Type(range, "txtEnd", "127.0.0.1");
             Click(range, "Add");
@@ -99,7 +99,7 @@ namespace Labrador.Tests
 
             foreach (string ip in new[] { "127.0.0.9", "127.0.0.3", "127.0.0.9", "300.1.1.1" })
             {
-                var ignore = new frmIgnoreIP { config = tab };
+                var ignore = new frmIgnoreIP { discoveryTab = tab };
                 Type(ignore, "input", ip);
                 Assert.Equal(ip == "300.1.1.1" ? 1 : 0, Click(ignore, "Add").Count(m => m == "Invalid IP Address"));
             }
